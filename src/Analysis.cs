@@ -1,0 +1,699 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using System.Threading.Tasks;
+using MathNet.Numerics.Distributions;
+using MathNet.Numerics.Interpolation;
+using MathNet.Numerics.LinearAlgebra.Double;
+using MathNet.Numerics.Statistics;
+using NLog;
+using FFTW.NET;
+using static System.String;
+using NAudio;
+using NAudio.Dsp;
+using NAudio.Wave;
+using MathNet.Numerics.LinearRegression;
+using NAudio.Wave.SampleProviders;
+using PCMAnalyzer;
+
+namespace Wave
+{
+
+	public partial class Analysis
+	{
+		Result LastResult = null;
+		private ManualResetEvent evCancel;
+		private void CheckAbort( )
+		{
+			if ( evCancel.WaitOne( 0 ) )
+			{
+				log.Info( "Aborted" );
+				throw new Exception( "Aborted" );
+			}
+		}
+
+		public WaveSettings settings = null;
+		NLog.Logger log = LogManager.GetCurrentClassLogger( );
+		private int fixedDelay_len;
+		private int fixedDelay_freq;
+		private double[] fixedDelay_scale;
+		private Random r;
+		private Random g_rand;
+		private double close_prev;
+		private SignalGenerator gen;
+		private float[] buff;
+		private int bf_ptr;
+		private int bf_size;
+		private System.Numerics.Complex[] last_spectrum;
+		private double[] last_spectrum_real;
+		private int last_hash;
+		private string[] windows;
+		private double[] count;
+		private int[] primes;
+
+		public bool isPhaseInverted( double[] L, double[] L1, int freq, int data_length, out double start_phs, out double start_inv, out bool large_error )
+		{
+			List<double> offs = new List<double>( );
+			var steps = 20;
+			large_error = false;
+			// Window length is a power of two derived from 500000 samples; if the data is too
+			// short for 20 steps it is derived from data_length / 20 instead, then halved until it
+			// fits inside L.
+			int incr = StatsHelper.powerof2( 500_000 );
+			int incr_steps = (data_length - incr) / steps;
+			if ( incr_steps <= 0 )
+			{
+				incr = StatsHelper.powerof2( data_length / steps );
+				incr_steps = (data_length - incr) / steps;
+			}
+			while ( incr > L.Length )
+			{
+				incr = incr / 2;
+				incr_steps = (data_length - incr) / steps;
+			}
+
+			if ( settings.enableMeasurement ) // manual measurement test tone
+			{
+				double wavelength = (int)Math.Round( autoCola( L, incr, freq ) );
+				if ( !double.IsNaN( wavelength ) && wavelength > 0 )
+				{
+					// Number of whole test-tone periods in one second of samples; rounding the
+					// step down to a multiple of this keeps every window starting at the same
+					// phase of the tone. For example, freq 48000 and wavelength 48 give 1000
+					// periods, so a step of 12345 becomes 12000.
+					var num_pulses = freq / wavelength;
+					var aligned_steps = incr_steps / num_pulses * num_pulses;
+					if ( aligned_steps > incr )
+						aligned_steps -= num_pulses;
+					incr_steps = (int)aligned_steps;
+					// Shrinking data_length to incr + 1 makes the loop below run only once, at
+					// position 0, in measurement mode.
+					data_length = incr + 1;
+				}
+			}
+
+			List<double> pos = new List<double>( );
+			var results = new List<Task<Tuple<double, int, double>>>( );
+			for ( int i = 0; i < data_length - incr ; i += incr_steps )
+			{
+				CheckAbort();
+				results.Add( Task.Factory.StartNew( ( f ) =>
+				{
+					int j = (int)f;
+					var L_trim = new double[incr];
+					var L1_trim = new double[incr];
+
+					// Each task copies its own window of incr doubles starting at sample j;
+					// BlockCopy counts bytes, so offsets and lengths are multiplied by 8 (sizeof
+					// double). The copy throws if j + incr runs past the end of L or L1.
+					System.Buffer.BlockCopy( L, j * 8, L_trim, 0, incr * 8 );
+					System.Buffer.BlockCopy( L1, j * 8, L1_trim, 0, incr * 8 );
+					var corr = CrossCorrelate( L_trim, L1_trim, incr, j, freq, settings.enableMeasurement );
+
+					var err = corr.Item3;
+					return Tuple.Create( err, j, corr.Item1 ); // error, j, correlation
+				}, i ) );
+			}
+
+			Task.WaitAll( results.ToArray( ) );
+			var offsets = results.Select( x => x.Result.Item1 ).ToList(); // error
+			var positions = results.Select( x => (double)x.Result.Item2 ).ToList(); // position
+			var correlations = results.Select( x => x.Result.Item3 ).ToList( ); // correlation
+			if ( settings.enableMeasurement ) // take only first error and ignore the rest
+			{
+				offsets = offsets.Take( 1 ).ToList( );
+				positions = positions.Take( 1 ).ToList( );
+				correlations = correlations.Take( 1 ).ToList( );
+			}
+			//check number of error values changing sign 
+			var inverted = offsets.Where( x => x > 0 ).Count();
+			var not_inverted = offsets.Where( x => x < 0 ).Count();
+			if ( inverted > 0 && not_inverted > 0 )
+			{
+				log.Info( $"Multiple Phase reversal detected - noisy data! positive={inverted} negative={ not_inverted }" );
+				// Mixed signs are only logged; large_error is set just when each sign occurs more
+				// than once.
+				if ( inverted > 1 && not_inverted > 1 ) // this is quite a bit noisy data if 50% of checks are same sign
+					large_error = true;
+			}
+			if ( positions.Count == 0 )
+			{
+				log.Info( $"ERROR isPhaseInverted: not enough good quality xcorrelation coefficients {offsets.Count}" );
+				start_inv = 0;
+				start_phs = 0;
+				large_error = true;
+				return false;
+			}
+
+			var phs_start = positions[0];
+			var inv_start = positions[0];
+			start_phs = phs_start;
+			start_inv = inv_start;
+			// Ties, including the case where every error is zero, report the signal as inverted.
+			if ( inverted > not_inverted )
+				return false;
+			return true;
+		}
+
+		/// <summary>
+		/// Compute signal drift via linear regression model
+		/// </summary>
+		public double ComputeDrift( double[] L, double[] L1, int freq, int data_length, out List<double> offsets, out List<double> pos, out double start, int steps )
+		{
+			log.Debug( $"Compute Drift data_length={data_length}, steps={steps}" );
+			offsets = new List<double>( );
+
+			int incr = StatsHelper.powerof2( 256000 ); // 5 seconds of correlation window
+			int incr_steps = (data_length - incr) / steps;
+			if ( incr_steps < 0 )
+			{
+				incr = StatsHelper.powerof2( data_length / steps );
+				incr_steps = (data_length - incr) / steps;
+			}
+			while ( incr > L.Length )
+			{
+				incr = incr / 2;
+				incr_steps = (data_length - incr) / steps;
+			}
+			if ( incr_steps < incr / 2 )
+				incr_steps = incr / 2;
+			log.Debug( $"Compute Drift incr={incr}, step={incr_steps}, steps={steps}" );
+			pos = new List<double>( );
+			var results = new List<Task<Tuple<double, int, double>>>();
+			int j = 0;
+			while ( j < data_length - incr )
+			{
+				results.Add( Task.Factory.StartNew( ( f ) =>
+				{
+					int j1 = (int)f;
+					var L_trim = new double[incr];
+					var L1_trim = new double[incr];
+					System.Buffer.BlockCopy( L, j1 * 8, L_trim, 0, incr * 8 );
+					System.Buffer.BlockCopy( L1, j1 * 8, L1_trim, 0, incr * 8 );
+					var corr = CrossCorrelate( L_trim, L1_trim, incr, j1, freq, settings.enableMeasurement );
+
+					var err = corr.Item3;
+					return Tuple.Create( err, j1, corr.Item1 ); // error, j, correlation
+				}, j ) );
+				j += incr_steps;
+			}
+			Task.WaitAll( results.ToArray( ) );
+			// Only windows whose error magnitude exceeds 0.25 and whose correlation exceeds 0.1
+			// are kept, and only those on the majority sign side, so windows of the minority sign
+			// never enter the fit.
+			var count_neg = results.Where( x => x.Result.Item1 < -0.25 ).Count();
+			var count_pos = results.Where( x => x.Result.Item1 > 0.25 ).Count();
+			if ( count_neg > count_pos )
+				results = results.Where( x => x.Result.Item1 < -0.25 && x.Result.Item3 > 0.1 ).ToList( );
+			else
+				results = results.Where( x => x.Result.Item1 > 0.25 && x.Result.Item3 > 0.1 ).ToList( );
+			pos = results.Select( x => (double)x.Result.Item2 ).ToList( );
+			offsets = results.Select( x => x.Result.Item1 ).ToList( );
+			var avg_corr = results.Select( x => x.Result.Item3 ).ToList( );
+			bool done = true;
+			Tuple<double, double> fit = null;
+			int cb = 0;
+			do
+			{
+				// With a single surviving point the drift is zero and its offset is used as the
+				// intercept. If no point survives, the regression below is given empty input.
+				if ( offsets.Count == 1 )
+				{
+					fit = new Tuple<double, double>( offsets[0], 0 );
+					break;
+				}
+
+				fit = SimpleRegression.Fit( pos.ToArray( ), offsets.ToArray( ) );
+				double ss = Math.Sqrt( fit.Item2 * fit.Item2 + 1 );
+
+				var offs1 = offsets;
+				var pos1 = pos;
+
+				// cleanup error function - filter out noise
+				var residuals = offsets.Select( ( x, i ) => new { res = Math.Abs( x - (fit.Item1 + fit.Item2 * pos1[i]) ), index = i } );
+				var std = Statistics.StandardDeviation( residuals.Select( x => x.res ) );
+				// Points whose residual from the current line is three standard deviations or more
+				// are dropped and the line is refitted. At most two passes run, and a pass stops
+				// early when it would leave five points or fewer.
+				var new_list = residuals.Where( ( x, i ) => x.res < std * 3 );
+				var offsets2 = new_list.Select( x => offs1[x.index] ).ToList( );
+				var pos2 = new_list.Select( x => pos1[x.index] ).ToList( );
+				if ( offsets2.Count <= 5 )
+					break;
+				// done stays true only while the pass actually removed points; an unchanged count
+				// ends the loop.
+				done = !(offsets2.Count == offsets.Count);
+				offsets = offsets2;
+				pos = pos2;
+				cb ++;
+			} while ( done && cb < 2 );
+			if ( offsets.Count > 1 )
+			{
+				fit = SimpleRegression.Fit( pos.ToArray( ), offsets.ToArray( ) );
+			}
+			// The intercept is the offset at position 0 and the slope is the drift in offset units
+			// per sample.
+			start = fit.Item1;
+			return fit.Item2;
+		}
+
+		public MathNet.Numerics.Interpolation.IInterpolation ComputeDriftSpline( double[] L, double[] L1, int freq, int data_length, out int inc, int steps, bool fractional, ref double error, ref double drift, bool bLinear, ref MathNet.Numerics.Interpolation.IInterpolation smooth_spline )
+		{
+			List<double> pos = new List<double>( );
+
+			int incr = StatsHelper.powerof2( 500_000 ); // 5 seconds of correlation window
+			data_length = Math.Min( L.Length, L1.Length);
+			// incr_steps here is data_length / steps and is never negative, so the branch below is
+			// entered only when steps is negative. Halving the window until it is at most half of
+			// L keeps each copied window inside the array.
+			int incr_steps = data_length / steps;
+			if ( incr_steps < 0 )
+			{
+				incr = StatsHelper.powerof2( data_length / steps );
+				incr_steps = (data_length - incr) / steps;
+			}
+			while ( incr > L.Length/2 )
+			{
+				incr = incr / 2;
+				incr_steps = (data_length - incr) / steps;
+			}
+
+
+			inc = incr;
+
+			if ( settings.enableMeasurement ) // manual measurement test tone
+			{
+				return ComputeMeasurementDrift( L, L1, freq, incr, out inc, ref error, ref drift );
+			}
+
+			List<double> positions = new List<double>( );
+			var results = new List<Task<Tuple<double, int, double>>>( );
+			var prev_error = error;
+
+			for ( int j = 0; j < data_length - incr; j += incr_steps )
+			{
+				CheckAbort( );
+				results.Add( Task.Factory.StartNew( ( f ) =>
+				{
+					int j1 = (int)f;
+					var L_trim = new double[incr];
+					var L1_trim = new double[incr];
+					System.Buffer.BlockCopy( L, j1 * 8, L_trim, 0, incr * 8 );
+					System.Buffer.BlockCopy( L1, j1 * 8, L1_trim, 0, incr * 8 );
+					var corr = CrossCorrelate( L_trim, L1_trim, incr, j1, freq, fractional );
+
+					// Each window's error is measured relative to the error passed in by the
+					// caller, so a repeated call refines an offset that has already been applied.
+					var err = corr.Item3 - prev_error;
+
+					return Tuple.Create( err, j1, corr.Item1 ); // error, j, correlation
+				}, j ) );
+			}
+			Task.WaitAll( results.ToArray( ) );
+
+
+			positions = results.Select( x => (double)x.Result.Item2 ).ToList( );
+			List<double> offsets = results.Select( x => x.Result.Item1 ).ToList( );
+			var coeff = results.Select( x => x.Result.Item3 ).ToList( );
+
+			Tuple<double, double> ab = null;
+			// remove outliers - using linear fit
+
+
+			if ( positions.Count < 2 )
+			{
+				log.Error( $"Not enough matches in drift probe: only {positions.Count} found!\r\n" );
+				return null;
+			}
+			try
+			{
+				ab = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );
+			}
+			catch ( Exception e )
+			{
+				log.Error( e, "Error in regression\r\n" + e.StackTrace );
+				return null;
+			}
+
+			// smooth_spline passes through every raw offset before outlier removal; the returned
+			// spline uses the filtered points.
+			smooth_spline = LinearSpline.Interpolate( positions.ToArray( ), offsets.ToArray( ) );
+
+			MathNet.Numerics.Interpolation.LinearSpline spline1 = MathNet.Numerics.Interpolation.LinearSpline.Interpolate(
+				new [] { positions.First(), positions.Last()},
+				new[] { offsets.First() , offsets.Last() }
+				);
+
+			
+			Tuple<double, double> fit = null;
+
+			int cb = 0;
+
+			// build fit
+			fit = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );
+			// filter out noisy values
+
+			double ss = Math.Sqrt( fit.Item2 * fit.Item2 + 1 );
+
+			// cleanup error function - filter out noisy values - so linear regression is not affected
+			var offs1 = offsets;
+			var pos1 = positions;
+			
+			var residuals = offsets.Select( (x, i) => new {res = Math.Abs(x - (fit.Item1 + fit.Item2 * positions[i])), index=i});
+			var std = Statistics.StandardDeviation( residuals.Select( x => x.res ) ) * 3;
+			// When every point lies almost exactly on the line, the threshold is widened to 1 so
+			// that rounding noise cannot remove good points.
+			if ( std < 0.01 )
+				std = 1;
+			var new_list = residuals.Where( ( x, i ) => x.res < std );
+			var offsets2 = new_list.Select( x => offsets[x.index] ).ToList( );
+			var positions2 = new_list.Select( x => positions[x.index] ).ToList( );
+			// The filtered set replaces the raw one only when more than five points remain.
+			if ( offsets2.Count > 5 )
+			{
+				var count1 = offsets2.Count;
+				var count2 = offsets.Count;
+				offsets = offsets2;
+				positions = positions2;
+				cb++;
+			}
+			var spline = MathNet.Numerics.Interpolation.CubicSpline.InterpolateNatural( positions.ToArray( ), offsets.ToArray( ) );
+
+			// this means that correlation can't find correct data values
+			if ( steps - positions.Count > steps * 0.7 )
+			{
+				log.Info( $"ComputeDriftSpline: too many points removed -- data is noisy, trying alternative drift computation method {steps}/{positions.Count}" );
+				for ( int i = 0; i < positions.Count; i++ )
+				{
+					offsets[i] = spline1.Interpolate( positions[i] );
+				}
+			}
+
+			// error becomes the largest absolute value of the cubic spline at the kept positions,
+			// which is the largest remaining offset rather than a residual.
+			error = -1;
+			foreach ( var pos1_a in positions )
+			{
+				error = Math.Max( Math.Abs( spline.Interpolate( pos1_a ) ), error );
+			}
+			fit = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );
+			drift = fit.Item2;
+			// With bLinear the result is the regression line extended over the whole signal, from
+			// sample 0 to L.Length.
+			if ( bLinear )
+				return LinearSpline.Interpolate(
+				new[] { 0, (double)L.Length },
+				new[] { fit.Item1, fit.Item1 + fit.Item2 * L.Length } );
+			return spline;
+		}
+
+		public double ComputeLargeOffset( ref double[] L, ref double[] L1, int incr, int freq, int pos )
+		{
+			double[] L_ = new double[incr];
+			double[] L1_ = new double[incr];
+			int data_length = 0;
+			PadArrays( ref L_, ref L1_, ref data_length );
+			Array.Copy( L, 0, L_, 0, incr );
+			Array.Copy( L1, 0, L1_, 0, incr );
+			var corr = CrossCorrelate( L_, L1_, incr, 0, freq, true );
+			double start = findOffset( L, L1, 0, (int)corr.Item1, incr, incr, freq, 0);
+			return corr.Item1 + start;
+		}
+
+		/// <summary>
+		/// Compute drift from offsets at successive positions until the offset exceeds the limit or the maximum number of steps is exceeded
+		/// </summary>
+		internal IInterpolation ComputeMeasurementDrift( double[] L, double[] L1, int freq, int fft_size, out int inc, ref double error, ref double drift_result )
+		{
+			var incr = 65536;
+			inc = incr;
+			List<double> offsets = new List<double>();
+			List<double> positions = new List<double>( );
+
+			double offset = 0;
+			var max_error = 1.5;
+			// Offsets are probed every incr/8 samples starting one window in. The scan stops at
+			// the first offset above 1.5 or after 101 points. If it stops before two points are
+			// collected, the fit below has too little data.
+			for ( int start_pos = incr; start_pos < L.Length - incr; start_pos += incr / 8 )
+			{
+				offset = findOffset( L, L1, 0, start_pos, incr, L.Length, freq, 0 );	// find offset using recursive rectangle filter, split in half each time
+				if ( offset > max_error || positions.Count > 100 )													// reasonable limits
+					break;
+				offsets.Add( offset );
+				positions.Add( start_pos );
+			}
+
+			// build fit
+			var fit = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );
+			var drift = fit.Item2;
+			drift_result = drift;
+			var spline = MathNet.Numerics.Interpolation.LinearSpline.Interpolate( new[] { 0, (double)L.Length }, new[] { fit.Item1, fit.Item1 + fit.Item2 * L.Length } );
+
+			var s = Math.Sign( drift );
+			var dd = s * 0.5;
+			// Rounds the drift half away from zero to 12 decimal places; the spline and
+			// drift_result keep the unrounded value.
+			drift = (long)(drift * 1e12 + dd) / 1e12;
+
+
+			// calculate maysimum error on correlation
+			error = Double.MinValue;
+			// The maximum absolute residual of the probed offsets about the fitted line.
+			for ( int i = 0; i < positions.Count; i++ )
+			{
+				error = Math.Max( error, Math.Abs( spline.Interpolate( positions[i] ) - offsets[i] ) );
+			}
+
+			return spline;
+		}
+
+		public double DB( double[] L )
+		{
+			var maxv = L.Max( x => Math.Abs( x ) );
+			// Silence is reported as -300 dB instead of log of zero.
+			if ( maxv == 0 )
+				return -300;
+			return 20 * Math.Log10( maxv );
+		}
+
+
+		public double DB( double[] L1, double[] L2 )
+		{
+			double d = 0;
+			int index = 0;
+			for ( int i = 0; i < L1.Length && i < L2.Length; i++ )
+			{
+				d = d + (L1[i] - L2[i]) * ( L1[i] - L2[i] );
+				index++;
+			}
+			// The sum runs over the shorter array but is divided by L1's length, so a shorter L2
+			// lowers the result.
+			d /= L1.Length;
+			d = Math.Sqrt( d );
+			if ( d == 0 )
+				return -300;
+			return 20 * Math.Log10( d );
+		}
+
+		public double RMSA( ref double[] L1, int freq )
+		{
+			// compute A-weight and use it
+			var fft_sz = 65536;
+			var L1_padded = new double[fft_sz];
+			// Only the first 65536 samples are weighted and measured; shorter input is
+			// zero-padded, which lowers the RMS.
+			Array.Copy( L1, L1_padded, Math.Min( L1.Length, L1_padded.Length ) );
+			var weight = CreateAWeight( freq, fft_sz / 2 );
+			ApplyWeightVector( ref L1_padded, weight, freq, fft_sz );
+			// get RMSA
+			return Statistics.RootMeanSquare( L1_padded );
+		}
+
+		public double DB( ref double[] L1, ref double[] L2, int freq, int weighting )
+		{
+			double d = 0;
+			int index = 0;
+			var fft_sz = 65536;
+			var weight = CreateAWeight( freq, fft_sz / 2 );
+
+			// Both arrays are weighted in place through ref and stay modified for the caller.
+			ApplyWeightVector( ref L1, weight, freq, fft_sz );
+			ApplyWeightVector( ref L2, weight, freq, fft_sz );
+
+			for ( int i = 0; i < L1.Length && i < L2.Length; i++ )
+			{
+				d = d + (L1[i] - L2[i]) * (L1[i] - L2[i]);
+				index++;
+			}
+			d /= L1.Length;
+			d = Math.Sqrt( d );
+			if ( d == 0 )
+				return -300;
+			return 20*Math.Log10(d);
+		}
+
+		double weightA( double f )
+		{
+			// A-weighting magnitude curve; the constants are squared corner frequencies, for
+			// example 424.36 = 20.6², and 1.48693636e8 = 12194².
+			var aw = 1.48693636e8 * Math.Pow( f, 4 ) / ((f * f + 424.36) * Math.Sqrt( (f * f + 11599.29) * (f * f + 544496.41) ) * (f * f + 1.48693636e8));
+			return aw;
+		}
+
+		public double[] CreateAWeight( int freq, int sz )
+		{
+			var weight = new double[sz + 1];
+			double f = 0;
+			// sz + 1 bins span 0 to Nyquist; for freq 48000 and sz 32768 the bin step is about
+			// 0.732 Hz.
+			var step = freq / 2.0 / sz;
+			// Dividing by the 1000 Hz value normalises the curve to 1 (0 dB) at 1 kHz. Bins above
+			// 20 kHz get weight 0.
+			var aref = weightA( 1000 );
+
+			for ( int i = 0 ; i < sz+1; i++ )
+			{
+				if ( f > 20000 )
+					weight[i] = 0;
+				else
+					weight[i] = weightA( f ) / aref;
+				f = f + step;
+			}
+			return weight;
+		}
+
+		public void PadArrays( ref double[] L1, ref double[] L2, ref int data_length )
+		{
+			data_length = Math.Max( L1.Length, L2.Length );
+			// Zero-padding both arrays to a power of two of at least len1 + len2 - 1 makes FFT
+			// correlation linear rather than circular. data_length keeps the longer original
+			// length.
+			var pow = StatsHelper.powerof2( L1.Length + L2.Length - 1 );
+			Array.Resize( ref L1, (int)pow );
+			Array.Resize( ref L2, (int)pow );
+		}
+
+		/// <summary>
+		/// Compute Spectrogram
+		/// </summary>
+		/// <param name="pts">number of points in a signal to process</param>
+		/// <param name="steps">number of spectrum rows to generate</param>
+		/// <param name="bLog">logaritmic normalization, default true</param>
+		/// <param name="bPhase">Compute Phase instead of Magnitude, default false</param>
+		/// <param name="bColor">Map results to [0..4096]</param>
+		/// <param name="minZ">Minimum Z value in a spectrogram</param>
+		/// <param name="maxZ">Maximum Z value in a spectrogram</param>
+		public unsafe double[,] Spectrogram( double[] L, int pts, int fft_size, int steps, bool bLog = true, bool bPhase = false, bool bColor = true, double minZ = -200, double maxZ = 0 )
+		{
+			int SpectrumBin_Pts = StatsHelper.powerof2( fft_size );
+			var pts_ = Math.Min( pts, L.Length );
+			var window = settings.GetFFTWindow( SpectrumBin_Pts, settings.SpectrogramWindow, true );
+			var fft_window_factor = settings.FFTWindowFactor( settings.SpectrogramWindow, SpectrumBin_Pts );
+			double max_val = 0;
+			int index = 0;
+			int spectrumBins = steps;
+			// The hop is pts divided by the row count, so rows may overlap or leave gaps depending
+			// on fft_size.
+			var incr = (int)Math.Round( pts / (double)spectrumBins );
+			double[,] result = new double[spectrumBins, SpectrumBin_Pts / 2];
+			var cola = settings.FFTWindowCOLA( settings.SpectrogramWindow, 0, 1000000, 0 );
+			using ( var spectrum = new AlignedArray<double>( 32, SpectrumBin_Pts ) )
+			using ( var result1 = new AlignedArray<System.Numerics.Complex>( 32, SpectrumBin_Pts / 2 + 1 ) )
+			using ( var plan = FftwPlanRC.Create( spectrum, result1, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount ) )
+			unsafe
+			{
+				var _spectrum = (double*)spectrum.Pointer;
+				var _result1 = (System.Numerics.Complex*)result1.Pointer;
+				for ( int i = 0; i < pts_ && index < spectrumBins ; index++ )
+				{
+					var len = Math.Min( SpectrumBin_Pts, pts_ - i );
+
+					for ( int j = 0; j < len; j++ )
+						_spectrum[j] = L[j + i] * window[j];
+					// The last frame may be shorter than the FFT size; the rest of the buffer is
+					// zeroed so data from the previous frame does not leak into it.
+					for ( int j = len; j < spectrum.Length; j++ )
+						_spectrum[j] = 0;
+					plan.Execute();
+
+					CheckAbort();
+					for ( int j = 0; j < SpectrumBin_Pts / 2 && index < spectrumBins; j++ )
+					{
+						if ( !bPhase )
+						{
+							// Magnitude is divided by the FFT length; the window and COLA factors
+							// are applied later.
+							result[index, j] += _result1[j].Magnitude/ SpectrumBin_Pts;
+						}
+						else
+						{
+							result[index, j] = _result1[j].Phase / Math.PI / 2 * 180 + 180;
+						}
+					}
+
+					i = i + incr;
+				}
+			}
+
+				double min = 0;
+			double spectrogram_av = 0;
+
+			// A nonzero average or minimum stored in LastResult is reused, so repeated
+			// spectrograms share one scale. LastResult must be set before this is called.
+			if ( LastResult.spectrogram_av != 0 )
+				spectrogram_av = LastResult.spectrogram_av;
+			else
+			{
+				foreach ( var d in result )
+					spectrogram_av += d;
+				spectrogram_av /= result.Length;
+			}
+			var min_LSB = Math.Pow( 10, -7.5 );
+			for ( int i = 0; i <= result.GetUpperBound( 0 ); i++ )
+			{
+					for ( int j = 0; j <= result.GetUpperBound( 1 ); j++ )
+				{
+					var d = fft_window_factor * cola * result[i, j];
+					if ( bPhase )
+					{
+						d /= max_val;
+					}
+					else
+					if ( bLog )
+					{
+						result[i, j] = 20 * Math.Log10( d );
+					}
+					else
+						result[i, j] = d;
+
+					// min starts at 0 and absolute values are never negative, so this assignment
+					// never runs and min stays 0 unless taken from LastResult.
+					if ( Math.Abs( result[i, j] ) < min )
+							min = Math.Abs( result[i, j] );
+				}
+			}
+			if ( LastResult.spectrogram_mxv != 0 )
+				min = LastResult.spectrogram_mxv;
+			if ( bColor )
+			{
+				for ( int i = 0; i <= result.GetUpperBound( 0 ); i++ )
+				{
+					for ( int j = 0; j <= result.GetUpperBound( 1 ); j++ )
+					{
+						// Values are mapped linearly from [minZ, maxZ] to [0, 4096]; anything
+						// below minZ clamps to 0, and nothing caps values above maxZ.
+						var d = ( result[i,j] - minZ) / (maxZ - minZ) ;// how much it is in [0, 1]
+						result[i, j] = Math.Max(0f,d*4096);
+					}
+				}
+			}
+			LastResult.spectrogram_av = spectrogram_av;
+			LastResult.spectrogram_mxv = min;
+			return result;
+		}
+	}
+}
