@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using MathNet.Filtering;
 using MathNet.Numerics;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.IntegralTransforms;
@@ -514,7 +513,7 @@ namespace Wave {
             findOffset(L, R, mid, 0, 65536, 65536, freq, 0);
             ComputeDrift(L, R, freq, Size, out _, out _, out _);
 
-            findOffsetZZZ(L, R, mid, 0, 65536, 65536, freq, 0);
+            findOffset(L, R, mid, 0, 65536, 65536, freq, 0);
 
             VariableDelay(ref L, -nudge, -1e-5, freq, R.Length);
             findOffset(L, R, mid, 0, 65536, 65536, freq, 0);

@@ -17,7 +17,6 @@ using NAudio.Dsp;
 using NAudio.Wave;
 using MathNet.Numerics.LinearRegression;
 using NAudio.Wave.SampleProviders;
-using PCMAnalyzer;
 
 namespace Wave
 {
@@ -161,7 +160,7 @@ namespace Wave
 		/// <summary>
 		/// Compute signal drift via linear regression model
 		/// </summary>
-		public double ComputeDrift( double[] L, double[] L1, int freq, int data_length, out List<double> offsets, out List<double> pos, out double start, int steps )
+		public double ComputeDrift( double[] L, double[] L1, int freq, int data_length, out List<double> offsets, out List<double> pos, out double start, int steps = 20 )
 		{
 			log.Debug( $"Compute Drift data_length={data_length}, steps={steps}" );
 			offsets = new List<double>( );
@@ -694,6 +693,547 @@ namespace Wave
 			LastResult.spectrogram_av = spectrogram_av;
 			LastResult.spectrogram_mxv = min;
 			return result;
+		}
+
+		/// <summary>
+		/// What the main window hands over: its settings and the event Stop sets.
+		/// </summary>
+		public Analysis( WaveSettings settings, ManualResetEvent evCancel )
+		{
+			this.settings = settings;
+			this.evCancel = evCancel;
+			LastResult = new Result( );
+			windows = WaveSettings.Windows.ToArray( );
+			// (tone count, dB) pairs read by adjustAmplitudeMultitone: fewer tones than the count get
+			// that gain, -10 log10 of the tones, so the total power stays near that of one tone.
+			count = new double[] { 2, 0, 4, -3, 8, -6, 16, -9, 32, -12, 64, -15, 128, -18, int.MaxValue, -21 };
+			r = new Random( 12345 );
+			g_rand = new Random( 12345 );
+			// White noise for TIE_WHITE, read in blocks of buff.Length; bf_ptr at bf_size forces the
+			// first read.
+			gen = new SignalGenerator( 48000, 1 ) { Type = SignalGeneratorType.White, Gain = 1 };
+			buff = new float[4096];
+			bf_size = bf_ptr = buff.Length;
+		}
+
+		/// <summary>
+		/// Real FFT of real (n points) into spec (n/2+1 bins), or back when !forward; unnormalised
+		/// like FFTW, so a round trip multiplies by n. Backwards may overwrite spec.
+		/// </summary>
+		private static void RealFFT( double[] real, System.Numerics.Complex[] spec, bool forward )
+		{
+			using ( var pr = new PinnedArray<double>( real ) )
+			using ( var pc = new PinnedArray<System.Numerics.Complex>( spec ) )
+			using ( var plan = FftwPlanRC.Create( pr, pc, forward ? DftDirection.Forwards : DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount ) )
+				plan.Execute( );
+		}
+
+		/// <summary>
+		/// Runs the windowed FFT over frames of fft_size samples of the first pts of L, stepping by
+		/// fft_size / COLA of the window; only whole frames, but at least one (zero-padded). Each
+		/// frame's n/2+1 bins are handed to add, scaled by the window factor / fft_size.
+		/// </summary>
+		private void SpectrumFrames( double[] L, int pts, int fft_size, bool bSingle, string window, Action<System.Numerics.Complex[]> add )
+		{
+			var w = settings.GetFFTWindow( fft_size, window, true );
+			var scale = settings.FFTWindowFactor( window, fft_size ) / fft_size;
+			var hop = Math.Max( 1, (int)( fft_size / settings.FFTWindowCOLA( window, fft_size ) ) );
+			var n = Math.Min( pts, L.Length );
+			var real = new double[fft_size];
+			var spec = new System.Numerics.Complex[fft_size / 2 + 1];
+			using ( var pr = new PinnedArray<double>( real ) )
+			using ( var pc = new PinnedArray<System.Numerics.Complex>( spec ) )
+			using ( var plan = FftwPlanRC.Create( pr, pc, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount ) )
+			{
+				int i = 0;
+				do
+				{
+					CheckAbort( );
+					var len = Math.Max( 0, Math.Min( fft_size, n - i ) );
+					for ( int j = 0; j < fft_size; j++ )
+						real[j] = j < len ? L[i + j] * w[j] : 0;
+					plan.Execute( );
+					for ( int j = 0; j < spec.Length; j++ )
+						spec[j] *= scale;
+					add( spec );
+					i += hop;
+				} while ( !bSingle && i + fft_size <= n );
+			}
+		}
+
+		/// <summary>
+		/// Magnitude spectrum of the first pts samples of L, fft_size/2+1 bins from 0 to Nyquist,
+		/// averaged over overlapping windowed frames (window null: settings.SpectrumWindow; the hop
+		/// is fft_size / its COLA, so WaveSettings.TEST_COLA applies). A sine of amplitude A on a
+		/// bin reads A, so full scale is 0 dB with bLog. bPeak keeps the largest value of each bin
+		/// instead of the average, bPower gives squared magnitudes (10 log10 in dB), bSingle uses the
+		/// first frame only; channel only names the signal in the log.
+		/// </summary>
+		public double[] Spectrum( double[] L, int pts, int fft_size, bool bLog, bool bPeak, bool bPower, int channel, bool bSingle, string window )
+		{
+			window = window ?? settings.SpectrumWindow;
+			var res = new double[fft_size / 2 + 1];
+			int frames = 0;
+			SpectrumFrames( L, pts, fft_size, bSingle, window, ( spec ) =>
+			{
+				for ( int j = 0; j < res.Length; j++ )
+				{
+					var m = 2 * spec[j].Magnitude;
+					if ( bPower )
+						m *= m;
+					res[j] = bPeak ? Math.Max( res[j], m ) : res[j] + m;
+				}
+				frames++;
+			} );
+			log.Debug( $"Spectrum channel={channel} fft_size={fft_size} window={window} frames={frames}" );
+			for ( int j = 0; j < res.Length; j++ )
+			{
+				var m = bPeak ? res[j] : res[j] / frames;
+				res[j] = !bLog ? m : m <= 0 ? -300 : ( bPower ? 10 : 20 ) * Math.Log10( m );
+			}
+			return res;
+		}
+
+		/// <summary>
+		/// Complex spectrum of the first pts samples of L: fft_size/2+1 bins from 0 to Nyquist,
+		/// scaled by the window factor / fft_size, so the unnormalised inverse transform of the bins
+		/// mirrored to a full spectrum gives the signal back. Over several frames each bin gets the
+		/// average magnitude (bPeak: the largest) and the first frame's phase; bSingle uses the first
+		/// frame only, bUnscaled leaves FFTW's scale (no window factor, no / fft_size). useWindow
+		/// null means settings.SpectrumWindow. bCache returns a copy of the last result when L, its
+		/// contents and the arguments are the same.
+		/// </summary>
+		public System.Numerics.Complex[] ComplexSpectrum( double[] L, int pts, int fft_size, bool bSingle, bool bPeak, bool bUnscaled, bool bCache, string useWindow )
+		{
+			var window = useWindow ?? settings.SpectrumWindow;
+			int hash = 17;
+			unchecked
+			{
+				hash = hash * 31 + ( window + pts + "/" + fft_size + bSingle + bPeak + bUnscaled ).GetHashCode( );
+				for ( int i = 0; i < Math.Min( pts, L.Length ); i++ )
+					hash = hash * 31 + L[i].GetHashCode( );
+			}
+			if ( bCache && last_spectrum != null && ReferenceEquals( last_spectrum_real, L ) && last_hash == hash )
+				return (System.Numerics.Complex[])last_spectrum.Clone( );
+
+			var mag = new double[fft_size / 2 + 1];
+			System.Numerics.Complex[] first = null;
+			int frames = 0;
+			SpectrumFrames( L, pts, fft_size, bSingle, window, ( spec ) =>
+			{
+				if ( first == null )
+					first = (System.Numerics.Complex[])spec.Clone( );
+				for ( int j = 0; j < mag.Length; j++ )
+					mag[j] = bPeak ? Math.Max( mag[j], spec[j].Magnitude ) : mag[j] + spec[j].Magnitude;
+				frames++;
+			} );
+			var unscale = bUnscaled ? fft_size / settings.FFTWindowFactor( window, fft_size ) : 1;
+			var res = new System.Numerics.Complex[mag.Length];
+			for ( int j = 0; j < res.Length; j++ )
+				res[j] = System.Numerics.Complex.FromPolarCoordinates( unscale * ( bPeak ? mag[j] : mag[j] / frames ), first[j].Phase );
+
+			last_spectrum = (System.Numerics.Complex[])res.Clone( );
+			last_spectrum_real = L;
+			last_hash = hash;
+			return res;
+		}
+
+		/// <summary>
+		/// Cross-correlates n samples of L from startL with n of L1 from startL1 through FFTs zero-
+		/// padded against wrap-around. Returns the correlation at the strongest peak (largest |r|)
+		/// within +-maxlag (0: any), normalised by both windows' energy so 1 is identical and -1
+		/// inverted, and the lag of L1 behind L there, fractional (the band-limited interpolation of
+		/// the correlation refined by Newton steps) or whole.
+		/// </summary>
+		private Tuple<double, int, double> Correlate( double[] L, double[] L1, int startL, int startL1, int n, int maxlag, bool fractional )
+		{
+			int M = StatsHelper.powerof2( 2 * n );
+			var a = new double[M];
+			var b = new double[M];
+			Array.Copy( L, startL, a, 0, n );
+			Array.Copy( L1, startL1, b, 0, n );
+			var A = new System.Numerics.Complex[M / 2 + 1];
+			var B = new System.Numerics.Complex[M / 2 + 1];
+			RealFFT( a, A, true );
+			RealFFT( b, B, true );
+			double ea = 0, eb = 0;
+			for ( int i = 0; i < n; i++ )
+			{
+				ea += a[i] * a[i];
+				eb += b[i] * b[i];
+			}
+			// conj(A) B is the spectrum of r[k] = sum a[i] b[i + k]: a delay of L1 by d peaks at k = d.
+			var C = new System.Numerics.Complex[A.Length];
+			for ( int k = 0; k < C.Length; k++ )
+				C[k] = System.Numerics.Complex.Conjugate( A[k] ) * B[k];
+			RealFFT( a, (System.Numerics.Complex[])C.Clone( ), false );
+
+			if ( maxlag <= 0 || maxlag >= n )
+				maxlag = n - 1;
+			int best = 0;
+			double bv = -1;
+			for ( int k = -maxlag; k <= maxlag; k++ )
+			{
+				var v = Math.Abs( a[( k + M ) % M] );
+				if ( v > bv )
+				{
+					bv = v;
+					best = k;
+				}
+			}
+			var norm = Math.Sqrt( ea * eb );
+			var corr = norm > 0 ? a[( best + M ) % M] / M / norm : 0;
+			if ( !fractional || norm == 0 )
+				return Tuple.Create( corr, best, (double)best );
+
+			// Newton steps on r'(t) = 0, with r(t) = sum g_k Re( C_k e^(i w_k t) ) over the half spectrum.
+			double tau = best;
+			for ( int it = 0; it < 10; it++ )
+			{
+				double d1 = 0, d2 = 0;
+				var rot = System.Numerics.Complex.FromPolarCoordinates( 1, 2 * Math.PI * tau / M );
+				var z = System.Numerics.Complex.One;
+				for ( int k = 0; k < C.Length; k++ )
+				{
+					var c = C[k] * z;
+					var wk = 2 * Math.PI * k / M;
+					var g = k == 0 || k == M / 2 ? 1 : 2;
+					d1 -= g * wk * c.Imaginary;
+					d2 -= g * wk * wk * c.Real;
+					z *= rot;
+				}
+				if ( d2 == 0 )
+					break;
+				var step = d1 / d2;
+				tau = Math.Max( best - 1, Math.Min( best + 1, tau - step ) );
+				if ( Math.Abs( step ) < 1e-9 )
+					break;
+			}
+			return Tuple.Create( corr, best, tau );
+		}
+
+		/// <summary>
+		/// Cross-correlation of two windows of the same position pos. Item1: the normalised
+		/// correlation at the peak (negative when L1 is inverted); Item2: the whole-sample offset;
+		/// Item3: the offset, fractional when asked. Offsets are what findOffset returns: the
+		/// delay to apply to L1 to align it with L (minus L1's delay behind L), searched within
+		/// +-size samples; both whole arrays are used, so zero padding past size is harmless.
+		/// </summary>
+		public Tuple<double, int, double> CrossCorrelate( double[] L, double[] L1, int size, int pos, int freq, bool fractional )
+		{
+			int n = Math.Min( L.Length, L1.Length );
+			if ( n < 2 )
+				return Tuple.Create( 0.0, 0, 0.0 );
+			var c = Correlate( L, L1, 0, 0, n, size, fractional );
+			return Tuple.Create( c.Item1, -c.Item2, -c.Item3 );
+		}
+
+		/// <summary>
+		/// The fractional offset between size samples of L from startL and of L1 from startL1,
+		/// neither reading past length: the delay to apply to L1 to align it with L, so a copy of L
+		/// delayed by d reads -d. search limits the lag searched to +-search samples (0: the window).
+		/// </summary>
+		public double findOffset( double[] L, double[] L1, int startL, int startL1, int size, int length, int freq, int search )
+		{
+			int n = Math.Min( size, Math.Min( Math.Min( L.Length, length ) - startL, Math.Min( L1.Length, length ) - startL1 ) );
+			if ( n < 2 || startL < 0 || startL1 < 0 )
+			{
+				log.Info( $"findOffset: no data at {startL}/{startL1}, size={size}, length={length}" );
+				return 0;
+			}
+			return -Correlate( L, L1, startL, startL1, n, search, true ).Item3;
+		}
+
+		static double[] sinc_table;
+		const int SINC_HALF = 32, SINC_STEPS = 512;
+
+		/// <summary>
+		/// Delays the first length samples of L by offset + drift * i samples at sample i
+		/// (out[i] = L(i - offset - drift * i)), interpolating with a Kaiser-windowed sinc of
+		/// 2 * SINC_HALF taps; samples from outside L read as 0. L is replaced.
+		/// </summary>
+		public void VariableDelay( ref double[] L, double offset, double drift, int freq, int length )
+		{
+			if ( sinc_table == null )
+			{
+				var t = new double[2 * SINC_HALF * SINC_STEPS + 2];
+				var i0b = MathNet.Numerics.SpecialFunctions.BesselI0( 9 );
+				for ( int i = 0; i < t.Length; i++ )
+				{
+					var x = (double)i / SINC_STEPS - SINC_HALF;
+					var u = x / SINC_HALF;
+					t[i] = Math.Abs( u ) >= 1 ? 0 : ( x == 0 ? 1 : Math.Sin( Math.PI * x ) / ( Math.PI * x ) ) * MathNet.Numerics.SpecialFunctions.BesselI0( 9 * Math.Sqrt( 1 - u * u ) ) / i0b;
+				}
+				sinc_table = t;
+			}
+			var src = L;
+			var n = Math.Min( length, L.Length );
+			var ret = new double[L.Length];
+			Array.Copy( L, n, ret, n, L.Length - n );
+			Parallel.For( 0, ( n + 65535 ) / 65536, ( blk ) =>
+			{
+				for ( int i = blk * 65536; i < n && i < ( blk + 1 ) * 65536; i++ )
+				{
+					var x = i - offset - drift * i;
+					var i0 = (int)Math.Floor( x );
+					var ph = ( x - i0 ) * SINC_STEPS;
+					var p = (int)ph;
+					var f = ph - p;
+					double s = 0;
+					// tap j = i0 + SINC_HALF - m sits at kernel position x - j = frac + m - SINC_HALF
+					for ( int m = 0; m < 2 * SINC_HALF; m++ )
+					{
+						var j = i0 + SINC_HALF - m;
+						if ( j < 0 || j >= src.Length )
+							continue;
+						var k = p + m * SINC_STEPS;
+						s += src[j] * ( sinc_table[k] + ( sinc_table[k + 1] - sinc_table[k] ) * f );
+					}
+					ret[i] = s;
+				}
+			} );
+			L = ret;
+		}
+
+		/// <summary>
+		/// Delays L in place by offset samples (out[i] = L(i - offset)) by a phase shift over one
+		/// FFT of L zero-padded against wrap-around. fixedDelay_scale holds the angular frequency of
+		/// each bin for the cached length and rate.
+		/// </summary>
+		public void FixedDelay( double[] L, double offset, int freq )
+		{
+			int M = StatsHelper.powerof2( L.Length + (int)Math.Ceiling( Math.Abs( offset ) ) + 2 * SINC_HALF );
+			if ( fixedDelay_scale == null || fixedDelay_len != M || fixedDelay_freq != freq )
+			{
+				fixedDelay_scale = new double[M / 2 + 1];
+				for ( int k = 0; k < fixedDelay_scale.Length; k++ )
+					fixedDelay_scale[k] = 2 * Math.PI * k / M;
+				fixedDelay_len = M;
+				fixedDelay_freq = freq;
+			}
+			var a = new double[M];
+			Array.Copy( L, a, L.Length );
+			var A = new System.Numerics.Complex[M / 2 + 1];
+			RealFFT( a, A, true );
+			for ( int k = 0; k < A.Length; k++ )
+				A[k] *= System.Numerics.Complex.FromPolarCoordinates( 1.0 / M, -fixedDelay_scale[k] * offset );
+			// The Nyquist bin of a real signal cannot carry a fractional delay; keep its real part.
+			A[M / 2] = new System.Numerics.Complex( A[M / 2].Real, 0 );
+			RealFFT( a, A, false );
+			Array.Copy( a, L, L.Length );
+		}
+
+		/// <summary>
+		/// The frequency in Hz of the tone in the first size samples of L, from the period of its
+		/// autocorrelation: the first peak after the first zero crossing, refined by parabolic fits
+		/// at that peak and at its last multiple within half the window. NaN when no peak reaches
+		/// half of the zero-lag value.
+		/// </summary>
+		public double autoCola( double[] L, int size, int freq )
+		{
+			int n = Math.Min( size, L.Length );
+			if ( n < 8 )
+				return double.NaN;
+			var mean = 0.0;
+			for ( int i = 0; i < n; i++ )
+				mean += L[i] / n;
+			int M = StatsHelper.powerof2( 2 * n );
+			var a = new double[M];
+			for ( int i = 0; i < n; i++ )
+				a[i] = L[i] - mean;
+			var A = new System.Numerics.Complex[M / 2 + 1];
+			RealFFT( a, A, true );
+			for ( int k = 0; k < A.Length; k++ )
+				A[k] = A[k].Real * A[k].Real + A[k].Imaginary * A[k].Imaginary;
+			RealFFT( a, A, false );
+			if ( a[0] <= 0 )
+				return double.NaN;
+			// unbiased autocorrelation, 1 at lag 0
+			int half = n / 2;
+			var c = new double[half + 2];
+			for ( int k = 0; k < c.Length; k++ )
+				c[k] = a[k] / ( n - k ) / ( a[0] / n );
+
+			int k1 = 1;
+			while ( k1 <= half && c[k1] >= 0 )
+				k1++;
+			if ( k1 > half )
+				return double.NaN;
+			double gmax = double.MinValue;
+			for ( int k = k1; k <= half; k++ )
+				gmax = Math.Max( gmax, c[k] );
+			if ( gmax < 0.5 )
+				return double.NaN;
+			int p0 = k1;
+			while ( p0 < half && !( c[p0] >= 0.9 * gmax && c[p0] >= c[p0 - 1] && c[p0] >= c[p0 + 1] ) )
+				p0++;
+			Func<int, double> peak = ( k ) =>
+			{
+				var den = c[k - 1] - 2 * c[k] + c[k + 1];
+				return den == 0 ? k : k + 0.5 * ( c[k - 1] - c[k + 1] ) / den;
+			};
+			var period = peak( p0 );
+			int mult = (int)( half / period );
+			if ( mult > 1 )
+			{
+				int kc = (int)Math.Round( mult * period ), km = kc;
+				for ( int k = kc - 2; k <= kc + 2; k++ )
+					if ( k > 0 && k < half && c[k] > c[km] )
+						km = k;
+				if ( km > 0 && km < half )
+					period = peak( km ) / mult;
+			}
+			return freq / period;
+		}
+
+		/// <summary>
+		/// The noise floor of a magnitude spectrum: the mean of the bins left after clipping those
+		/// above mean + 3 standard deviations, repeated until the mean moves by less than tolerance
+		/// (relative).
+		/// </summary>
+		public double Background( double[] magnitudes, double tolerance )
+		{
+			var v = magnitudes.Where( x => !double.IsNaN( x ) && !double.IsInfinity( x ) ).ToArray( );
+			if ( v.Length == 0 )
+				return 0;
+			double mean = v.Average( ), sd = v.Length > 1 ? v.StandardDeviation( ) : 0;
+			for ( int it = 0; it < 100; it++ )
+			{
+				var lim = mean + 3 * sd;
+				var kept = v.Where( x => x <= lim ).ToArray( );
+				var m = kept.Average( );
+				sd = kept.Length > 1 ? kept.StandardDeviation( ) : 0;
+				var done = Math.Abs( m - mean ) <= tolerance * Math.Abs( mean );
+				mean = m;
+				if ( done )
+					break;
+			}
+			return mean;
+		}
+
+		/// <summary>
+		/// How deep L1 nulls L over length samples: the energy of L over that of L - L1, in dB.
+		/// Larger is deeper; identical data gives 300, silent L gives 0.
+		/// </summary>
+		public double CorrelatedNullDepth( double[] L, double[] L1, int startL, int startL1, int length )
+		{
+			int n = Math.Min( length, Math.Min( L.Length - startL, L1.Length - startL1 ) );
+			double s = 0, d = 0;
+			for ( int i = 0; i < n; i++ )
+			{
+				var e = L[startL + i] - L1[startL1 + i];
+				s += L[startL + i] * L[startL + i];
+				d += e * e;
+			}
+			if ( s == 0 )
+				return 0;
+			if ( d == 0 )
+				return 300;
+			return 10 * Math.Log10( s / d );
+		}
+
+		/// <summary>
+		/// Filters L1 in place by windowed overlap-add: frames of fft_size samples windowed by win2,
+		/// hop apart, each bin multiplied by wd (read at the org_fft_size resolution) and, from bin
+		/// start on, by the falling half of wind; the sum is scaled by scale / COLA. L is the work
+		/// buffer, at least L1.Length + 2 * fft_size long, and is cleared first.
+		/// </summary>
+		public void ConvolveEQ( double[] L1, int fft_size, int org_fft_size, int hop, double[] L, int start, double[] wd, double[] wind, double[] win2, double COLA, double scale )
+		{
+			if ( L == null || L.Length < L1.Length + 2 * fft_size )
+				L = new double[L1.Length + 2 * fft_size];
+			Array.Clear( L, 0, L.Length );
+			hop = Math.Max( 1, hop );
+			var gain = new double[fft_size / 2 + 1];
+			int taper = wd.Length - start;
+			for ( int k = 0; k < gain.Length; k++ )
+			{
+				int w = (int)( (long)k * org_fft_size / fft_size );
+				gain[k] = w < wd.Length ? wd[w] : 1;
+				if ( wind != null && w >= start )
+					gain[k] *= w < wd.Length ? wind[taper + w - start] : 0;
+				// FFTW's round trip multiplies by fft_size
+				gain[k] /= fft_size;
+			}
+			var real = new double[fft_size];
+			var spec = new System.Numerics.Complex[fft_size / 2 + 1];
+			using ( var pr = new PinnedArray<double>( real ) )
+			using ( var pc = new PinnedArray<System.Numerics.Complex>( spec ) )
+			using ( var forward = FftwPlanRC.Create( pr, pc, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount ) )
+			using ( var inverse = FftwPlanRC.Create( pr, pc, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount ) )
+			{
+				for ( int offset = -fft_size; offset < L1.Length; offset += hop )
+				{
+					CheckAbort( );
+					for ( int j = 0; j < fft_size; j++ )
+						real[j] = offset + j >= 0 && offset + j < L1.Length ? L1[offset + j] * win2[j] : 0;
+					forward.Execute( );
+					for ( int k = 0; k < spec.Length; k++ )
+						spec[k] *= gain[k];
+					inverse.Execute( );
+					for ( int j = 0; j < fft_size; j++ )
+						L[offset + fft_size + j] += real[j];
+				}
+			}
+			for ( int i = 0; i < L1.Length; i++ )
+				L1[i] = L[i + fft_size] * scale / COLA;
+		}
+
+		/// <summary>
+		/// The time error of L2 against L at each of the first len samples, in samples: (L2 - L)
+		/// divided by L's slope per sample (central difference), 0 where the slope is 0.
+		/// </summary>
+		public double[] Jitter( ref double[] L, ref double[] L2, int len )
+		{
+			int n = Math.Min( len, Math.Min( L.Length, L2.Length ) );
+			var dx = new double[Math.Max( n, 0 )];
+			for ( int i = 0; i < n && n > 1; i++ )
+			{
+				int lo = Math.Max( i - 1, 0 ), hi = Math.Min( i + 1, n - 1 );
+				var slope = ( L[hi] - L[lo] ) / ( hi - lo );
+				dx[i] = slope == 0 ? 0 : ( L2[i] - L[i] ) / slope;
+			}
+			return dx;
+		}
+
+		// Time interval errors for JitterForm.setTransform: each gives the time error in samples at
+		// sample pos, for a jitter of peak t samples (JitterForm passes the time over two sample
+		// periods, the peak of a peak-to-peak time).
+
+		/// <summary>Random (white, uniform in +-t) from NAudio's SignalGenerator, read in blocks.</summary>
+		public double TIE_WHITE( double pos, int sampFreq, double sample, double t, double freq )
+		{
+			if ( bf_ptr >= bf_size )
+			{
+				bf_size = gen.Read( buff, 0, buff.Length );
+				bf_ptr = 0;
+				if ( bf_size <= 0 )
+					return 0;
+			}
+			return t * buff[bf_ptr++];
+		}
+
+		/// <summary>Proportional to the sample value (full scale gives t).</summary>
+		public double TIE_CORRELATED( double pos, int sampFreq, double sample, double t, double freq )
+		{
+			return t * sample;
+		}
+
+		/// <summary>
+		/// Close-in: noise's samples (0..1) centred to +-1 and smoothed by a one-pole 50 Hz low-pass
+		/// kept in close_prev.
+		/// </summary>
+		public double TIE_CLOSE_IN50Hz( double pos, int sampFreq, double sample, double t, double freq, Noise noise )
+		{
+			var a = 1 - Math.Exp( -2 * Math.PI * 50 / sampFreq );
+			close_prev += a * ( noise.NextSample( ) * 2 - 1 - close_prev );
+			return t * close_prev;
+		}
+
+		/// <summary>A sine of freq Hz.</summary>
+		public double TIE_SIN1K( double pos, int sampFreq, double sample, double t, double freq )
+		{
+			return t * Math.Sin( 2 * Math.PI * freq * pos / sampFreq );
 		}
 	}
 }

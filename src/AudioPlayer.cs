@@ -248,7 +248,7 @@ namespace Wave
                             }
 
                             log.Error(ex, string.Format("PlayAudio WASAPI {0}, {1}, 32 bits floating point. Trying to reduce to {2}/{3}", dev_name, rate, new_rate, new_bits));
-                            var res = System.Windows.MessageBoxResult.Yes;
+                            var res = System.Windows.Forms.DialogResult.Yes;
                             // The key is device, rate and current output depth, so each
                             // combination is asked about once per process.
                             string key = String.Format("{0}|{1}|{2}", dev_name, rate, wasapiOut.OutputWaveFormat.BitsPerSample);
@@ -259,10 +259,10 @@ namespace Wave
                             // asked to resample earlier
                             if (!settings.autoResampleAudio && !askedRes)
                             {
-                                res = System.Windows.MessageBox.Show(string.Format("Selected audio device {0} doesn't support current format of {1}/{2}Hz.\r\n\r\nDo you want to try to resample to {3}/{4}Hz?", dev_name, wasapiOut.OutputWaveFormat.BitsPerSample, rate, new_bits, new_rate), "Distort", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question);
+                                res = System.Windows.Forms.MessageBox.Show(string.Format("Selected audio device {0} doesn't support current format of {1}/{2}Hz.\r\n\r\nDo you want to try to resample to {3}/{4}Hz?", dev_name, wasapiOut.OutputWaveFormat.BitsPerSample, rate, new_bits, new_rate), "Distort", System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Question);
                             }
 
-                            if (res != System.Windows.MessageBoxResult.Yes)
+                            if (res != System.Windows.Forms.DialogResult.Yes)
                             {
                                 throw new Exception(string.Format("Format not supported by {0}: {1}/{2}Hz", dev_name, wasapiOut.OutputWaveFormat.BitsPerSample, rate));
                             }

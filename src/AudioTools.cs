@@ -1,6 +1,3 @@
-using MathNet.Filtering;
-using MathNet.Filtering.IIR;
-using MathNet.Filtering.Median;
 using MathNet.Numerics.IntegralTransforms;
 using NAudio.Dsp;
 using System;

@@ -11,7 +11,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Annotations;
 using OxyPlot.Series;
-using System.Windows.Media;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -394,14 +393,14 @@ namespace Wave
 		}
 
 		/// <summary>
-		/// Builds a map from the lowercased key "ref|compare" to an output file numbered from 1. A
-		/// pair with the same file on both sides is skipped, and a pair is counted once in either
-		/// order. For example, refs A,B with comparisons A,C yield A|C, B|A and B|C as reports 1 to
-		/// 3. The lowercased paths are what FullReport receives.
+		/// Builds a map from the key "ref|compare" to an output file numbered from 1. Keys compare
+		/// without regard to case, so a pair with the same file on both sides is skipped, and a
+		/// pair is counted once in either order. For example, refs A,B with comparisons A,C yield
+		/// A|C, B|A and B|C as reports 1 to 3. The paths as written are what FullReport receives.
 		/// </summary>
 		private Dictionary<string, object> GetAllPermutations(string outputDir)
 	    {
-			var reports = new Dictionary<string, object>();
+			var reports = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
 			int reportIndex = 1;
 			if (ckAllPermutations.Checked)
@@ -413,11 +412,11 @@ namespace Wave
 					foreach (var v2 in GetColumnCellValues(grid, 1))
 					{
 						if (String.IsNullOrEmpty(v2)) continue;
-						if (v1.ToLower() == v2.ToLower()) continue;
-						if (reports.ContainsKey(v1.ToLower() + "|" + v2.ToLower())) continue;
-						if (reports.ContainsKey(v2.ToLower() + "|" + v1.ToLower())) continue;
+						if (string.Equals(v1, v2, StringComparison.OrdinalIgnoreCase)) continue;
+						if (reports.ContainsKey(v1 + "|" + v2)) continue;
+						if (reports.ContainsKey(v2 + "|" + v1)) continue;
 						string reportName = Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", reportIndex++));
-						reports[v1.ToLower() + "|" + v2.ToLower()] = reportName;
+						reports[v1 + "|" + v2] = reportName;
 					}
 				}
 			}
@@ -429,11 +428,11 @@ namespace Wave
 					var v2 = (row.Cells[1].Value as string);
 					if (String.IsNullOrEmpty(v1)) continue;
 					if (String.IsNullOrEmpty(v2)) continue;
-					if (v1.ToLower() == v2.ToLower()) continue;
-					if (reports.ContainsKey(v1.ToLower() + "|" + v2.ToLower())) continue;
-					if (reports.ContainsKey(v2.ToLower() + "|" + v1.ToLower())) continue;
+					if (string.Equals(v1, v2, StringComparison.OrdinalIgnoreCase)) continue;
+					if (reports.ContainsKey(v1 + "|" + v2)) continue;
+					if (reports.ContainsKey(v2 + "|" + v1)) continue;
 					string reportName = Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", reportIndex++));
-					reports[v1.ToLower() + "|" + v2.ToLower()] = reportName;
+					reports[v1 + "|" + v2] = reportName;
 				}
 			}
 			return reports;
