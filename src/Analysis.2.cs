@@ -701,8 +701,8 @@ namespace Wave
                     sp2 = Spectrum(par2, par2.Length, fft_size, true, false, false, 1, false, settings.eqWindow);
                 });
 
-                // The coefficients are the dB difference of L1's spectrum over LL's, per bin.
-                coeff = sp1.Zip(sp2, (x, y) => y - x).ToArray();
+                // The coefficients are the dB difference of LL's spectrum over L1's, per bin.
+                coeff = sp1.Zip(sp2, (x, y) => x - y).ToArray();
             }
 
             var threshold = settings.EQThreshold;

@@ -242,7 +242,7 @@ namespace Wave
 			using (PinnedArray<double> cr2 = new PinnedArray<double>(fft_window_size))
 			using (FftwPlanRC pp = FftwPlanRC.Create(cr2, c2, DftDirection.Backward, PlannerFlags.Estimate, Environment.ProcessorCount))
 			{
-				Complex[] fL = ComplexSpectrum(L, fft_size, fft_window_size, false, false, false, false, useWindow: "Kaiser");
+				Complex[] fL = ComplexSpectrum(L, fft_size, fft_window_size, false, false, true, false, useWindow: "Kaiser");
 				double refMedian = Statistics.Quantile(fL.Select(x => x.Magnitude), 0.99);
 
 				for (int i = 0; i < fL.Length; i++)

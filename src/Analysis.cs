@@ -439,7 +439,7 @@ namespace Wave
 			// collected, the fit below has too little data.
 			for ( int start_pos = incr; start_pos < L.Length - incr; start_pos += incr / 8 )
 			{
-				offset = findOffset( L, L1, 0, start_pos, incr, L.Length, freq, 0 );	// find offset using recursive rectangle filter, split in half each time
+				offset = findOffset( L, L1, start_pos, start_pos, incr, L.Length, freq, 0 );	// find offset using recursive rectangle filter, split in half each time
 				if ( offset > max_error || positions.Count > 100 )													// reasonable limits
 					break;
 				offsets.Add( offset );

@@ -220,10 +220,16 @@ namespace Wave
             var spline = analysis.ComputeDriftSpline(L, L1, freq, Math.Min(L.Length, L1.Length), out int inc, 20, true, ref error, ref drift, true, ref smooth);
             if (spline != null)
             {
-                analysis.VariableResample(ref L1, spline, freq, inc);
+                // The fit is a line, so the band-limited VariableDelay applies it in place of
+                // VariableResample's linear interpolation, which dulls the highs.
+                analysis.VariableDelay(ref L1, spline.Interpolate(0), drift, freq, L1.Length);
                 r.offset -= spline.Interpolate(0);
                 r.driftPPM = -drift * 1e6;
             }
+            // What is left of the offset after the drift fit, as a fraction of a sample.
+            double fraction = analysis.findOffset(L, L1, 0, 0, size, size, freq, 0);
+            analysis.FixedDelay(L1, fraction, freq);
+            r.offset -= fraction;
             CheckAbort();
 
             double[] R = null, R1 = null;

@@ -30,14 +30,14 @@ namespace Wave.Tests
         /// A sum of sines with slow envelopes, read at time (i - delay - drift * i) / rate, so a
         /// delayed and drifted copy is exact.
         /// </summary>
-        static double[] Signal(int length, double delay = 0, double drift = 0, double gain = 1)
+        static double[] Signal(int length, double delay = 0, double drift = 0, double gain = 1, int rate = Rate)
         {
             var rnd = new Random(1);
             var tones = Enumerable.Range(0, 40).Select(k => new[] { 50 + rnd.NextDouble() * 9000, rnd.NextDouble() * 6.28, 0.2 + rnd.NextDouble() * 3, rnd.NextDouble() * 6.28 }).ToArray();
             var y = new double[length];
             for (int i = 0; i < length; i++)
             {
-                double t = (i - delay - drift * i) / Rate;
+                double t = (i - delay - drift * i) / rate;
                 foreach (var f in tones)
                     y[i] += Math.Sin(2 * Math.PI * f[0] * t + f[1]) * (1 + Math.Sin(2 * Math.PI * f[2] * t + f[3])) * 0.01;
             }
@@ -102,7 +102,7 @@ namespace Wave.Tests
         {
             var form = new DistortForm();
             form.LoadFile(Write("ref.wav", Signal(5 * Rate)), true);
-            var comp = Signal(5 * Rate * 2, 40).Select(x => -x).ToArray();
+            var comp = Signal(5 * Rate * 2, 40, 0, -1, Rate * 2);
             form.LoadFile(Write("comp96.wav", comp, Rate * 2), false);
             form.Match().Wait();
             Assert.True(form.result.inverted);
@@ -242,7 +242,11 @@ namespace Wave.Tests
         [Fact]
         public void JitterLowersTheNullDepth()
         {
-            var form = Matched();
+            var form = new DistortForm();
+            var path = Write("ref.wav", Signal(5 * Rate));
+            form.LoadFile(path, true);
+            form.LoadFile(path, false);
+            form.Match().Wait();
             double clean = form.result.nullDepth;
             form.jitterForm = new JitterForm { random = 1e-9 };
             form.OnSetJitter();
