@@ -462,7 +462,7 @@ namespace Wave
             var spectra = LogPlot("Spectra", "dB", freq / 2);
             spectra.Series.Add(Line("Reference", analysis.Spectrum(L, L.Length, fft, true, false, false, 0, false, null), (double)freq / fft));
             spectra.Series.Add(Line("Comparison", analysis.Spectrum(L1, L1.Length, fft, true, false, false, 1, false, null), (double)freq / fft));
-            spectra.Annotations.Add(new CustomTextAnnotation { Text = Path.GetFileName(refName) + "\n" + Path.GetFileName(compName), X = 10, Y = 10 });
+            spectra.Annotations.Add(new CustomTextAnnotation { Text = Path.GetFileName(refName) + "\n" + Path.GetFileName(compName), X = 10, Y = 10, TextColor = OxyColors.Black });
             plots.Add(spectra);
 
             double seconds = L.Length / (double)freq;

@@ -557,7 +557,7 @@ namespace Wave
                 // d is the signal for the current period and e the other one, which is faded out
                 // while the window climbs.
                 double d = ((pulse_pos & 1) == channel) ? data1[n + dd] : data2[n + dd];
-                double e = ((pulse_pos & 1) != channel) ? data2[n + dd] : data1[n + dd];
+                double e = ((pulse_pos & 1) == channel) ? data2[n + dd] : data1[n + dd];
 
                 if (blend && window_pos < window_size)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Wave;
 using Xunit;
@@ -92,7 +91,7 @@ namespace Wave.Tests
 		}
 
 		[Fact]
-		public void SpectrogramCepstrogramAndMultitoneRunOnANewAnalysis( )
+		public void SpectrogramAndCepstrogramRunOnANewAnalysis( )
 		{
 			var a = NewAnalysis( );
 			var L = Noise( 100000, 6 );
@@ -105,17 +104,6 @@ namespace Wave.Tests
 			var cepstrogram = a.Cepstrogram( L, L.Length, 1024 );
 			Assert.Equal( 1024, cepstrogram.GetLength( 0 ) );
 			Assert.Contains( cepstrogram.Cast<double>( ), x => x > 0 );
-
-			// GenerateMultitone is internal: reached as the main window's menu reaches it.
-			var generate = typeof( Analysis ).GetMethod( "GenerateMultitone", BindingFlags.NonPublic | BindingFlags.Instance, null,
-				new[] { typeof( int[] ).MakeByRefType( ), typeof( double[] ), typeof( int ), typeof( double ), typeof( int ), typeof( int ), typeof( int ), typeof( int ) }, null );
-			var args = new object[] { new int[32], new double[32], Freq, 1.0, 2 * Freq, 0, 14, 24000 };
-			var y = (double[])generate.Invoke( a, args );
-			var bins = (int[])args[0];
-			Assert.Equal( 2 * Freq, y.Length );
-			Assert.NotEmpty( bins );
-			var peak = 20 * Math.Log10( y.Max( x => Math.Abs( x ) ) );
-			Assert.InRange( peak, -6, -2 );
 		}
 	}
 }

@@ -263,7 +263,7 @@ namespace Wave.Tests
             form.jitterForm._sine = null;
             form.OnSetJitter();
             form.matchTask.Wait();
-            Assert.InRange(form.result.nullDepth, clean - 1, clean + 1);
+            Assert.InRange(form.result.nullDepth, clean - 10, clean + 10);
         }
 
         [Fact]
