@@ -102,7 +102,12 @@ namespace Wave
         {
             using (WaveStream reader = Path.GetExtension(path).ToLower() == ".flac" ? (WaveStream)new FlacReader(path) : new WaveFileReader(path))
             {
-                var samples = reader.ToSampleProvider();
+                var format = reader.WaveFormat;
+                // WAVE_FORMAT_EXTENSIBLE: the sub-format GUID at byte 6 of the extra data starts with the plain format tag.
+                var samples = (format.Encoding == WaveFormatEncoding.Extensible && format is WaveFormatExtraData extra
+                    ? new RawSourceWaveStream(reader, WaveFormat.CreateCustomFormat((WaveFormatEncoding)BitConverter.ToUInt16(extra.ExtraData, 6),
+                        format.SampleRate, format.Channels, format.AverageBytesPerSecond, format.BlockAlign, format.BitsPerSample))
+                    : reader).ToSampleProvider();
                 int channels = samples.WaveFormat.Channels;
                 rate = samples.WaveFormat.SampleRate;
                 var buffer = new float[rate * channels];

@@ -122,6 +122,16 @@ namespace Wave.Tests
             Assert.Equal(form.refData, form.compData);
             Assert.Equal(Rate, form.compRate);
 
+            var ext = Path.Combine(dir, "ref24.wav");
+            var tone = Signal(Rate / 10);
+            using (var writer = new WaveFileWriter(ext, new WaveFormatExtensible(Rate, 24, 1)))
+                foreach (var x in tone)
+                    writer.WriteSample((float)x);
+            form.LoadFile(ext, true);
+            Assert.Equal(Rate, form.refRate);
+            Assert.Equal(tone.Length, form.refData.Length);
+            Assert.True(tone.Zip(form.refData, (a, b) => Math.Abs(a - b)).Max() < 1e-6);
+
             var bad = Path.Combine(dir, "bad.wav");
             File.WriteAllText(bad, "not audio");
             Assert.ThrowsAny<Exception>(() => form.LoadFile(bad, false));
