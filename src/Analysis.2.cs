@@ -95,8 +95,8 @@ namespace Wave
                 }
             }
 
-            for (int k = 0; k < I.GetUpperBound(0); k++)
-                for (int l = 0; l < I.GetUpperBound(1); l++)
+            for (int k = 0; k <= I.GetUpperBound(0); k++)
+                for (int l = 0; l <= I.GetUpperBound(1); l++)
                 {
                     // Scaling by window factor and COLA comes before the minZ..maxZ mapping. A
                     // value equal to minZ becomes 0 and maxZ becomes 4096. Results below minZ
@@ -146,7 +146,7 @@ namespace Wave
                     var stretch = (double)lev.Details.Length / chunk;
                     var counter = 0.0;
                     int k = 0;
-                    while (k < lev.Details.Length)
+                    while (k < lev.Details.Length && k < fft_size / 2)
                     {
                         int m = (int)Math.Round(counter);
                         matrix[j, k] += lev.Details[m];
@@ -159,8 +159,8 @@ namespace Wave
                 j++;
             }
 
-            for (int i2 = 0; i2 < matrix.GetUpperBound(0); i2++)
-                for (int j2 = 0; j2 < matrix.GetUpperBound(1); j2++)
+            for (int i2 = 0; i2 <= matrix.GetUpperBound(0); i2++)
+                for (int j2 = 0; j2 <= matrix.GetUpperBound(1); j2++)
                 {
                     // This maps a coefficient sum to 0..1: 0 gives 1000/4096 ≈ 0.24, and 5 gives
                     // (3096 + 1000)/4096 = 1. Anything outside is clamped.
@@ -256,8 +256,8 @@ namespace Wave
                 av /= I.Length;
             }
 
-            for (int k = 0; k < I.GetUpperBound(0); k++)
-                for (int l = 0; l < I.GetUpperBound(1); l++)
+            for (int k = 0; k <= I.GetUpperBound(0); k++)
+                for (int l = 0; l <= I.GetUpperBound(1); l++)
                 {
                     var v = I[k, l];
 
@@ -274,8 +274,8 @@ namespace Wave
                 max = LastResult.cepstrogram_mxv;
             }
             av = Math.Abs(av);
-            for (int k = 0; k < I.GetUpperBound(0); k++)
-                for (int l = 0; l < I.GetUpperBound(1); l++)
+            for (int k = 0; k <= I.GetUpperBound(0); k++)
+                for (int l = 0; l <= I.GetUpperBound(1); l++)
                 {
                     // Values are scaled by 4096 and capped at 256 for display.
                     I[k, l] = (Math.Min((I[k, l] * 4096), 256.0));
@@ -404,8 +404,9 @@ namespace Wave
                     }
                 }
 
-                // The end is scanned backwards over the last quarter with the same rule. The
-                // counter carries on from the front scan.
+                // The end is scanned backwards over the last quarter with the same rule and a
+                // fresh counter.
+                left = 0;
                 for (int i = size - 1; i > size - (size / 4); i--)
                 {
                     var br = Math.Abs(L1[i]) * gain;
@@ -543,9 +544,8 @@ namespace Wave
             }
             catch
             {
-                // On fit failure this array has a different layout from findGain's fallback: the 1
-                // sits at index 0.
-                return new double[] { 1, 0, 0 };
+                // If the fit fails, this returns unity gain with no offset, as findGain does.
+                return new double[] { 0, 1, 0 };
             }
 
             CheckAbort();

@@ -98,12 +98,12 @@ namespace Wave
 					}
 				}
 
-				// Each bin is mirrored to N-i so the complex IFFT gets a Hermitian-symmetric
-				// spectrum and a real-valued output. Bin 0, the DC term, is left out.
+				// Each bin is mirrored to N-i as its conjugate so the complex IFFT gets a Hermitian-
+				// symmetric spectrum and a real-valued output. Bin 0, the DC term, is left out.
 				for (int i = 1; i < fL1.Length; i++)
 				{
 					p3[i] = fL1[i];
-					p3[fft_size - i] = fL1[i];
+					p3[fft_size - i] = Complex.Conjugate(fL1[i]);
 				}
 				DFT.IFFT(p3, pr, PlannerFlags.Measure, System.Environment.ProcessorCount);
 
@@ -550,9 +550,9 @@ namespace Wave
 				double ret = 0;
 
 				for (int i = index0; i < pts.Count && pts[i].X <= max && pts[i].X >= min; i++) ret += pts[i].Y;
-				for (int i = index0; i > 0 && pts[i].X <= max && pts[i].X >= min; i--) ret += pts[i].Y;
+				for (int i = index0 - 1; i > 0 && pts[i].X <= max && pts[i].X >= min; i--) ret += pts[i].Y;
 
-				return Math.Log10(ret / 10) * 20;
+				return Math.Log10(Math.Abs(ret) / 10) * 20;
 			};
 		}
 

@@ -703,9 +703,8 @@ namespace Wave {
                 for (int j = 0; j < freq.Length; j++) {
                     
 
-                    // phase[j] is in degrees but is also divided by sampleRate, so the shift in
-                    // radians is tiny.
-                    L[i] += amp * Math.Sin(Math.PI * 2  * i * freq[j] / sampleRate + +Math.PI * phase[j] / 180 / sampleRate);
+                    // phase[j] is in degrees.
+                    L[i] += amp * Math.Sin(Math.PI * 2  * i * freq[j] / sampleRate + +Math.PI * phase[j] / 180);
                 }
 
             if (dither > 0) {

@@ -218,10 +218,10 @@ namespace Wave
 			do
 			{
 				// With a single surviving point the drift is zero and its offset is used as the
-				// intercept. If no point survives, the regression below is given empty input.
-				if ( offsets.Count == 1 )
+				// intercept. If no point survives, there is no drift and no offset to report.
+				if ( offsets.Count <= 1 )
 				{
-					fit = new Tuple<double, double>( offsets[0], 0 );
+					fit = new Tuple<double, double>( offsets.Count == 1 ? offsets[0] : 0, 0 );
 					break;
 				}
 
@@ -436,7 +436,7 @@ namespace Wave
 			var max_error = 1.5;
 			// Offsets are probed every incr/8 samples starting one window in. The scan stops at
 			// the first offset above 1.5 or after 101 points. If it stops before two points are
-			// collected, the fit below has too little data.
+			// collected, there is no drift to fit, as in ComputeDriftSpline.
 			for ( int start_pos = incr; start_pos < L.Length - incr; start_pos += incr / 8 )
 			{
 				offset = findOffset( L, L1, start_pos, start_pos, incr, L.Length, freq, 0 );	// find offset using recursive rectangle filter, split in half each time
@@ -445,6 +445,9 @@ namespace Wave
 				offsets.Add( offset );
 				positions.Add( start_pos );
 			}
+
+			if ( positions.Count < 2 )
+				return null;
 
 			// build fit
 			var fit = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );

@@ -394,10 +394,10 @@ namespace Wave
 
                 for (i = 0; i < FirCoeff.Length; i++)
                 {
-                    // The rest of timeDomainBuffer is never cleared. AlignedArray contents beyond
-                    // the taps are used as allocated.
                     pTimeDomainBuffer[i] = (double)FirCoeff[i];
                 }
+
+                EnumerableExtensionsEx.Clear(timeDomainBuffer, FirCoeff.Length, timeDomainBuffer.Length - FirCoeff.Length);
 
                 plan.Execute();
 
@@ -519,7 +519,7 @@ namespace Wave
         }
 
         public static double[] GetFilterNew(int freq, double cutoff, double band, 
-            Filter.filterType filt, bool bFIR, int fft_size, ManualResetEvent evCancel = null)
+            Filter.filterType filt, bool bFIR, int fft_size, ManualResetEvent evCancel = null, double notchGain = 0)
         {
             int SideLength = fft_size;
             // The transition band is expressed as a fraction of the sample rate. A 500 Hz band at
@@ -583,10 +583,10 @@ namespace Wave
                         break;
                 }
                 
-                // The notch sets its bins after the switch: zero strictly between tmp and tmp2,
-                // and one everywhere else.
+                // The notch sets its bins after the switch: notchGain (zero for a full cut)
+                // strictly between tmp and tmp2, and one everywhere else.
                 if (filt == Filter.filterType.NOTCH)
-                    window[i] = (i > tmp && i < tmp2) ? 0 : 1;
+                    window[i] = (i > tmp && i < tmp2) ? notchGain : 1;
             }
                         
             CheckAbort(evCancel);
@@ -768,7 +768,7 @@ namespace Wave
 
                 var end = (int)(((notch_s - notch_e) / 2.0) + notch_e);
                 // At least one bin is cleared even when the band rounds to zero.
-                FirOut.Clear(notch_e, Math.Max(1, (int)Math.Round((double)bandEnd)));
+                FirOut.Clear(notch_s, Math.Max(1, (int)Math.Round((double)bandEnd)));
 
 
                 for (int i = 0; i <= end; i++)
@@ -797,7 +797,7 @@ namespace Wave
         public static bool HPFilter(ref double[] L, int freq, int cutoff, ManualResetEvent evCancel = null)
         {
             return LPFilterTest(L, freq, cutoff, 0, 0, Filter.filterType.HIGH_PASS,
-                settings.filterType == 1);
+                settings.filterType == 1, evCancel);
         }
 
         public static bool NotchFilter(ref double[] L, int freq, double center, double q)
@@ -817,7 +817,7 @@ namespace Wave
         public static bool PeakFilter(ref double[] L, int freq, double center, double q, double db)
         {
             // Converts q into an octave bandwidth and then into Hz around the centre, doubled. The
-            // notch FIR below uses this width.
+            // notch FIR below uses this width, with the band at db instead of a full cut.
             double Q = ((2 * q * q) + 1) / 2 / q / q;
             double BW = Math.Log(Q + Math.Sqrt(Q * Q - 1)) / Math.Log(2);
 
@@ -830,7 +830,7 @@ namespace Wave
                 fft_size = L.Length / 4;
 
             FilterWithFIR(GetFilterNew(freq, center, BW, Filter.filterType.NOTCH,
-                true, fft_size, evCancel), L, evCancel);
+                true, fft_size, evCancel, Math.Pow(10, db / 20)), L, evCancel);
             
             return true;
         }
@@ -871,11 +871,11 @@ namespace Wave
             previous_dither = 0;
             for (int i = 0; i < L.Length; i++)
             {
-                double fDither = (rand.GetNextDouble() - rand1.GetNextDouble());
-                // Each dither value is fed back subtracted from the previous output, a first-order
-                // filter on the noise before it is added to the sample.
-                fDither = fDither - previous_dither;
-                previous_dither = fDither;
+                double fRaw = (rand.GetNextDouble() - rand1.GetNextDouble());
+                // Each dither value has the previous raw value subtracted, a first-order high-pass
+                // on the noise before it is added to the sample.
+                double fDither = fRaw - previous_dither;
+                previous_dither = fRaw;
 
                 L[i] = Math.Round(L[i] * fScale + fDither) / (fScale + 2);
                 

@@ -143,6 +143,7 @@ namespace Wave
         {
             if (pinSigInR != null) pinSigInR.Dispose();
             if (pinOutSig != null) pinOutSig.Dispose();
+            if (pinOutFir != null) pinOutFir.Dispose();
             if (fftSig != null) fftSig.Dispose();
             if (fftInv != null) fftInv.Dispose();
         }

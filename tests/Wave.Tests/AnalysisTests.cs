@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Wave;
 using Xunit;
@@ -50,6 +51,64 @@ namespace Wave.Tests
 			double[] right = null, right1 = null;
 			var gain = a.findGain( ref comparison, ref reference, ref right, ref right1, 0, 0, n, n, Freq, out _, false, ref trimStart, ref trimEnd, false );
 			Assert.InRange( gain[1], 1.245, 1.255 );
+		}
+
+		[Fact]
+		public void DriftWithNothingToFitIsNone( )
+		{
+			// An exact copy: no window is off by more than 0.25, so there is no drift and no offset.
+			var a = NewAnalysis( );
+			var reference = Noise( 300000, 8 );
+			Assert.Equal( 0, a.ComputeDrift( reference, (double[])reference.Clone( ), Freq, reference.Length, out _, out _, out double start ) );
+			Assert.Equal( 0, start );
+
+			// In measurement mode a comparison 2 samples early stops the probes at the first one.
+			var m = new Analysis( new WaveSettings { enableMeasurement = true }, new ManualResetEvent( false ) );
+			var early = (double[])reference.Clone( );
+			m.FixedDelay( early, -2, Freq );
+			double error = 0, drift = 0;
+			MathNet.Numerics.Interpolation.IInterpolation smooth = null;
+			Assert.Null( m.ComputeDriftSpline( reference, early, Freq, reference.Length, out _, 20, true, ref error, ref drift, true, ref smooth ) );
+		}
+
+		[Fact]
+		public void GainFitTrimsADifferingEndAndFallsBackToUnity( )
+		{
+			var a = NewAnalysis( );
+			int n = 8 * Freq;
+			var reference = Noise( n, 9 );
+			// The comparison's last half second is silent: that much is trimmed from its end.
+			var comparison = reference.Select( ( x, i ) => i < n - Freq / 2 ? x : 0 ).ToArray( );
+			int trimStart = 0, trimEnd = 0;
+			double[] right = null, right1 = null;
+			a.findGain( ref comparison, ref reference, ref right, ref right1, 0, 0, n, n, Freq, out _, false, ref trimStart, ref trimEnd );
+			Assert.Equal( 0, trimStart );
+			Assert.InRange( trimEnd, Freq / 2 - 10, Freq / 2 );
+
+			// Silence leaves nothing to fit: unity gain, [0] the intercept and [1] the slope.
+			var silence = new double[100000];
+			Assert.Equal( new double[] { 0, 1, 0 }, a.findNonLinearGain( ref silence, ref silence, 0, 0, 0, 0, Freq, out _, true ) );
+		}
+
+		[Fact]
+		public void MultitoneThdnLeavesTheResidueAndLinearityReadsBothHalves( )
+		{
+			var a = NewAnalysis( );
+			int n = 65536;
+			// A tone on bin 100, which is removed, and a residue 40 dB down on bin 300.
+			var L = Enumerable.Range( 0, n ).Select( i => 0.5 * Math.Sin( 2 * Math.PI * 100 * i / n ) + 0.005 * Math.Sin( 2 * Math.PI * 300 * i / n ) ).ToArray( );
+			var thdn = a.MeasureTHDN_MultiTone( ref L, Freq, new[] { 100 }, n );
+			Assert.InRange( 20 * Math.Log10( thdn ), -40.1, -39.9 );
+			for ( int i = 5; i < n - 6; i++ )
+				Assert.Equal( 0.005 * Math.Sin( 2 * Math.PI * 300 * i / n ), L[i], 6 );
+
+			// An exact copy of noise over the whole range: a level reads back as itself, -0.5 as 0.5.
+			var r = new Random( 10 );
+			var m32 = Enumerable.Range( 0, 200000 ).Select( i => r.NextDouble( ) * 2 - 1 ).ToArray( );
+			var copy = (double[])m32.Clone( );
+			var linearity = a.MeasureLinearity( ref m32, ref copy, Freq );
+			Assert.InRange( linearity( 0.5 ), 20 * Math.Log10( 0.05 ) - 0.1, 20 * Math.Log10( 0.05 ) + 0.1 );
+			Assert.InRange( linearity( -0.5 ), 20 * Math.Log10( 0.05 ) - 0.1, 20 * Math.Log10( 0.05 ) + 0.1 );
 		}
 
 		[Theory]
@@ -104,6 +163,11 @@ namespace Wave.Tests
 			var cepstrogram = a.Cepstrogram( L, L.Length, 1024 );
 			Assert.Equal( 1024, cepstrogram.GetLength( 0 ) );
 			Assert.Contains( cepstrogram.Cast<double>( ), x => x > 0 );
+
+			// 128 chunks of 781 samples: the first level's 394 details are more than 32 columns.
+			var scaleogram = (double[,])typeof( Analysis ).GetMethod( "Scaleogram", BindingFlags.NonPublic | BindingFlags.Instance )
+				.Invoke( a, new object[] { L, L.Length, 64, 0, false } );
+			Assert.Equal( 32, scaleogram.GetLength( 1 ) );
 		}
 	}
 }

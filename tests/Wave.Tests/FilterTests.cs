@@ -59,6 +59,38 @@ namespace Wave.Tests
         }
 
         [Fact]
+        public void NotchCutsAndPeakBoostsTheirCentre()
+        {
+            AudioTools.settings = new WaveSettings();
+            // A 200 Hz wide notch at 3000 Hz: the response of the taps at 3000 Hz.
+            var fir = AudioTools.GetLowPassFilter(Rate, 3000, 200, Filter.filterType.NOTCH, true, 8192, null);
+            double re = 0, im = 0;
+            for (int i = 0; i < fir.Length; i++)
+            {
+                re += fir[i] * Math.Cos(2 * Math.PI * 3000 * i / Rate);
+                im += fir[i] * Math.Sin(2 * Math.PI * 3000 * i / Rate);
+            }
+            Assert.True(Math.Sqrt(re * re + im * im) < 0.01);
+
+            // +6 dB at 1000 Hz doubles a tone there and leaves one at 5000 Hz alone.
+            var centre = Tone(1000, 1 << 17);
+            var far = Tone(5000, 1 << 17);
+            AudioTools.PeakFilter(ref centre, Rate, 1000, 1, 20 * Math.Log10(2));
+            AudioTools.PeakFilter(ref far, Rate, 1000, 1, 20 * Math.Log10(2));
+            Assert.InRange(Amplitude(centre, 1000), 1.99, 2.01);
+            Assert.InRange(Amplitude(far, 5000), 0.99, 1.01);
+        }
+
+        [Fact]
+        public void ShapedDitherStaysWithinTwoSteps()
+        {
+            var L = new double[100000];
+            AudioTools.AddShapedDither(ref L, 16);
+            // The difference of two dither values of under one step each.
+            Assert.True(L.Max(x => Math.Abs(x)) * 32768 <= 2);
+        }
+
+        [Fact]
         public void HannFramesOverlapAddFlatAtTheirCola()
         {
             var settings = new WaveSettings();
