@@ -178,7 +178,7 @@ namespace Wave
                     // driver name, the WASAPI endpoint ID or the WaveOut product GUID.
                     if (driver.StartsWith("[ASIO]"))
                     {
-                        driver = driver.Substring(6);
+                        this.driver = driver = driver.Substring(6);
                         bool exists = false;
                         foreach (var dr in NAudio.Wave.AsioOut.GetDriverNames())
                         {
@@ -194,7 +194,7 @@ namespace Wave
                     }
                     else if (driver.StartsWith("[WASAPI]"))
                     {
-                        driver = driver.Substring(8);
+                        this.driver = driver = driver.Substring(8);
                         NAudio.CoreAudioApi.MMDeviceEnumerator mdevEnum = new NAudio.CoreAudioApi.MMDeviceEnumerator();
                         NAudio.CoreAudioApi.MMDevice mmDevice = null;
                         string dev_name = driver;
@@ -234,14 +234,14 @@ namespace Wave
                             int new_rate = rate;
                             // Steps the bit depth down by 8 from the device mix format until the
                             // format is accepted or 16 bits is reached.
-                            while (new_bits > 16 && !mmDevice.AudioClient.IsFormatSupported(shareMode, new NAudio.Wave.WaveFormat(new_rate, 2, new_bits)))
+                            while (new_bits > 16 && !mmDevice.AudioClient.IsFormatSupported(shareMode, new NAudio.Wave.WaveFormat(new_rate, new_bits, 2)))
                             {                                
                                 log.Debug(string.Format("PlayAudio WASAPI {0}, {1}/{2} is not suppored!", dev_name, new_rate, new_bits));
                                 new_bits -= 8;
                             }
                             // If no PCM depth works at the source rate, fall back to the mix
                             // format's rate at 32 bits.
-                            if (!mmDevice.AudioClient.IsFormatSupported(shareMode, new NAudio.Wave.WaveFormat(new_rate, 2, new_bits)))
+                            if (!mmDevice.AudioClient.IsFormatSupported(shareMode, new NAudio.Wave.WaveFormat(new_rate, new_bits, 2)))
                             {
                                 new_rate = mmDevice.AudioClient.MixFormat.SampleRate;
                                 new_bits = 32;
@@ -251,26 +251,26 @@ namespace Wave
                             var res = System.Windows.Forms.DialogResult.Yes;
                             // The key is device, rate and current output depth, so each
                             // combination is asked about once per process.
-                            string key = String.Format("{0}|{1}|{2}", dev_name, rate, wasapiOut.OutputWaveFormat.BitsPerSample);
+                            string key = String.Format("{0}|{1}|{2}", dev_name, rate, waveProviders.WaveFormat.BitsPerSample);
                             bool askedRes = askToResample.ContainsKey(key);
                             // When the candidate equals the current output format there is nothing
                             // new to agree to, so no prompt is shown.
-                            if (new_rate == rate && new_bits == wasapiOut.OutputWaveFormat.BitsPerSample) askedRes = true;
+                            if (new_rate == rate && new_bits == waveProviders.WaveFormat.BitsPerSample) askedRes = true;
                             // asked to resample earlier
                             if (!settings.autoResampleAudio && !askedRes)
                             {
-                                res = System.Windows.Forms.MessageBox.Show(string.Format("Selected audio device {0} doesn't support current format of {1}/{2}Hz.\r\n\r\nDo you want to try to resample to {3}/{4}Hz?", dev_name, wasapiOut.OutputWaveFormat.BitsPerSample, rate, new_bits, new_rate), "Distort", System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Question);
+                                res = System.Windows.Forms.MessageBox.Show(string.Format("Selected audio device {0} doesn't support current format of {1}/{2}Hz.\r\n\r\nDo you want to try to resample to {3}/{4}Hz?", dev_name, waveProviders.WaveFormat.BitsPerSample, rate, new_bits, new_rate), "Distort", System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Question);
                             }
 
                             if (res != System.Windows.Forms.DialogResult.Yes)
                             {
-                                throw new Exception(string.Format("Format not supported by {0}: {1}/{2}Hz", dev_name, wasapiOut.OutputWaveFormat.BitsPerSample, rate));
+                                throw new Exception(string.Format("Format not supported by {0}: {1}/{2}Hz", dev_name, waveProviders.WaveFormat.BitsPerSample, rate));
                             }
                             // Stores the accepted answer under this key.
                             askToResample[key] = false;
 
                             // OpenWasapi replaces wasapiOut with a new instance fed through Media
-                            // Foundation resamplers; the earlier instance is not used after this.
+                            // Foundation resamplers; the earlier instance is disposed there.
                             waveProviders = OpenWasapi(mmDevice, new_rate, new_bits);
 
                             // If opening fails, retry with 24 bits and then 16 bits at the same
@@ -300,7 +300,7 @@ namespace Wave
                     }
                     else if (driver.StartsWith("[DS]"))
                     {
-                        driver = driver.Substring(4);
+                        this.driver = driver = driver.Substring(4);
                         int deviceId = -1;
                         var fmt = GetSupportedWaveFormat(waveProviders.WaveFormat);
                         log.Debug(string.Format("PlayAudio. Driver: {0}, supported format={1}", driver, fmt));
@@ -353,6 +353,7 @@ namespace Wave
                 var mfr2 = new NAudio.Wave.MediaFoundationResampler(player2, fmt) { ResamplerQuality = 60 };
                 waveProviders = new NAudio.Wave.MultiplexingWaveProvider(new NAudio.Wave.IWaveProvider[] { mfr1, mfr2 }, 2);
                 NAudio.CoreAudioApi.AudioClientShareMode shareMode = settings.WASAPIShared ? NAudio.CoreAudioApi.AudioClientShareMode.Shared : NAudio.CoreAudioApi.AudioClientShareMode.Exclusive;
+                wasapiOut?.Dispose();
                 wasapiOut = new NAudio.Wave.WasapiOut(mmDevice, shareMode, false, 500);
                 wasapiOut.Init(waveProviders);
             }
@@ -527,6 +528,7 @@ namespace Wave
                         {
                             wasapiOut.Stop();
                         }
+                        wasapiOut.Dispose();
                         wasapiOut = null;
                     }
                     catch (Exception ex)
@@ -548,9 +550,9 @@ namespace Wave
                     }
                 }
             }
-            // Raised outside the lock; player1 must exist, or this throws when Stop is called
-            // before PlayAudio.
-            OnStateChange?.Invoke(this, driver, PlayerState.Play, false, volume, player1.Position, player1.Length);
+            // Raised outside the lock, and only once PlayAudio has made player1.
+            if (player1 != null)
+                OnStateChange?.Invoke(this, driver, PlayerState.Play, false, volume, player1.Position, player1.Length);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Wave
 				{
 					minorTickValues.Add(Math.Round(Math.Pow(Base, e), 10));
 					if (e % actualMinorStep == 0)
-						majorTickValues.Add(Math.Round(Math.Pow(Base, InverseInterpolate.Interpolate(e)), 10));
+						majorTickValues.Add(Math.Round(InverseInterpolate.Interpolate(Math.Pow(Base, e)), 10));
 				}
 			}
 			else

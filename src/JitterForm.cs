@@ -225,11 +225,14 @@ namespace Wave
             {
                 try
                 {
-                    // With no subscribers this throws, and that is swallowed along with any
-                    // exception from a handler.
-                    OnSetJitter.Invoke();
+                    // With no subscribers nothing is applied; an exception from a handler is shown.
+                    OnSetJitter?.Invoke();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show(this, ex.Message, "Jitter",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+                }
             }
 
         }
@@ -271,9 +274,9 @@ namespace Wave
         }
         private void JitterForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Hides instead of closing, so the form and its settings stay alive for the next time
-            // it is shown.
-            e.Cancel = true;
+            // Hides instead of closing when the user closes it, so the form and its settings stay
+            // alive for the next time it is shown; other reasons (exit, owner closing) close it.
+            e.Cancel = e.CloseReason == CloseReason.UserClosing;
             Visible = false;
         }
 

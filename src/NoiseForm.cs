@@ -48,7 +48,7 @@ namespace Wave
 			if (type == SignalGeneratorType.SawTooth)
 			{
 				double R = 0.6;
-				_filter = BiQuadFilter.LowShelf(sampleRate, 1000, (float)R, 80);
+				_filter = BiQuadFilter.LowShelf(freq, 1000, (float)R, 80);
 			}
 			else if (type == SignalGeneratorType.Square)
 			{
@@ -190,16 +190,19 @@ namespace Wave
 			try
 			{
 				if (notify)
-					OnSetNoise();
+					OnSetNoise?.Invoke();
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				MessageBox.Show(this, ex.Message, "Noise Settings", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
 		}
 
 		private void NoiseForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// Hiding instead of closing keeps the entered settings for the next time the window is
-			// shown.
-			e.Cancel = true;
+			// Hiding instead of closing when the user closes it keeps the entered settings for the
+			// next time the window is shown; other reasons (exit, owner closing) close it.
+			e.Cancel = e.CloseReason == CloseReason.UserClosing;
 			this.Visible = false;
 		}
 

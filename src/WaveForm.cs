@@ -194,9 +194,8 @@ namespace Wave
         {
             get
             {
-                // endPosition stays -1 until the first Read or an EndPosition assignment, so
-                // before that the first test alone decides.
-                return (position >= Length || position >= endPosition);
+                // EndPosition reads the data end while no end position is set.
+                return (position >= Length || position >= EndPosition);
             }
         }
 
@@ -230,6 +229,7 @@ namespace Wave
             // EndPosition assigned -4 from a default end of -1 becomes data.Length * 4 through its
             // clamp; this line covers the case where it was never assigned.
             if (endPosition < 0) endPosition = data.Length * 4;
+            if (position < 0) position = 0;
             int needCount = frames;
 
             // After Stop the buffer is zeroed once and the flag cleared at the end, so the
@@ -291,8 +291,9 @@ namespace Wave
                 System.Array.Clear(buffer, offset, sampleCount);
                 return sampleCount;
             }
-            // Start index in samples; positions are kept in bytes, so divide by 4.
-            uint pp = (uint)(offset + (position / 4));
+            // Start index in samples; positions are kept in bytes, so divide by 4. offset only
+            // places the samples in buffer.
+            uint pp = (uint)(position / 4);
             uint ep = (uint)(endPosition / 4);
 
             int i = 0;
@@ -306,12 +307,12 @@ namespace Wave
                 {
                     // v1 and v2 read the same sample; only the gain differs between the two sides
                     // of the crossfade.
-                    double v1 = data[i + offset + (position / 4)];
-                    double v2 = data[i + offset + (position / 4)];
+                    double v1 = data[i + (position / 4)];
+                    double v2 = data[i + (position / 4)];
                     if (_ampl != null)
                     {
-                        v1 = _ampl(v2, (int)(i + offset + (position / 4)));
-                        v2 = _ampl(v2, (int)(i + offset + (position / 4)));
+                        v1 = _ampl(v2, (int)(i + (position / 4)));
+                        v2 = _ampl(v2, (int)(i + (position / 4)));
                     }
                     v1 *= volPrev;
                     v2 *= volNext;
@@ -330,15 +331,15 @@ namespace Wave
                 }
                 else if (blendPosition && window_pos < window_size)
                 {
-                    double v1 = data[i + offset + (posPrev / 4)];
-                    double v2 = data[i + offset + (posNext / 4)];
+                    double v1 = data[i + (posPrev / 4)];
+                    double v2 = i + (posNext / 4) < ep ? data[i + (posNext / 4)] : 0;
 
 
                     double ws = window[window_pos++];
                     a = (float)((v2 * ws) + (v1 * (1 - ws)));
                     if (_ampl != null)
                     {
-                        a = _ampl(a, (int)(i + offset + (position / 4)));
+                        a = _ampl(a, (int)(i + (position / 4)));
                     }
                     // volume returns volMult, which is the final value once no volume fade is
                     // running.
@@ -350,6 +351,7 @@ namespace Wave
                         // The seek becomes final only after the fade, which is why Position reads
                         // the old value during it.
                         position = posNext;
+                        pp = (uint)(position / 4);
                     }
                 }
                 else
@@ -357,7 +359,7 @@ namespace Wave
                     a = (float)data[i + pp];
                     if (_ampl != null)
                     {
-                        a = _ampl(a, (int)(i + offset + (position / 4)));
+                        a = _ampl(a, (int)(i + (position / 4)));
                     }
                     a *= volume;
                 }
@@ -491,7 +493,7 @@ namespace Wave
         /// </summary>
         internal void SetNewParams(int sampleR, int channels, ref double vol, int f)
         {
-            SetWaveFormat(sampleRate, channels);
+            SetWaveFormat(sampleR, channels);
             this.position = 0;
 
             this.old_vol = volMultiplier;
@@ -537,9 +539,9 @@ namespace Wave
             int sampleRate = this.WaveFormat.SampleRate;
 
             int i = 0;
-            int sampleCount = (int)Math.Min(samples, data1.Length - (offset + (this.position / 4)));
+            int sampleCount = (int)Math.Min(samples, data1.Length - (this.position / 4));
 
-            long dd = offset + ((this.position / 4));
+            long dd = (this.position / 4);
             for (int n = 0; n < sampleCount; n++)
             {
                 // sampleCount counts samples across calls; dividing by sampleRate * 4 flips pulse
@@ -583,7 +585,7 @@ namespace Wave
 
             if (i < samples)
             {
-                System.Array.Clear(buffer, i, samples - i);
+                System.Array.Clear(buffer, offset + i * this.WaveFormat.Channels, (samples - i) * this.WaveFormat.Channels);
             }
 
             return i;

@@ -2,8 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using MathNet.Numerics.Interpolation;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using OxyPlot;
 using Xunit;
 
 namespace Wave.Tests
@@ -151,6 +156,20 @@ namespace Wave.Tests
         }
 
         [Fact]
+        public void LogAxisPutsMajorTicksWhereTheMappedValueIsAPower()
+        {
+            var model = new PlotModel();
+            var axis = new MyLogAxis { Position = OxyPlot.Axes.AxisPosition.Bottom, Minimum = 10, Maximum = 1e6,
+                Interpolate = LinearSpline.Interpolate(new[] { 0.0, 1.0 }, new[] { 0.0, 2.0 }),
+                InverseInterpolate = LinearSpline.Interpolate(new[] { 0.0, 2.0 }, new[] { 0.0, 1.0 }) };
+            model.Axes.Add(axis);
+            SvgExporter.ExportToString(model, 250, 100, false);
+            axis.GetTickValues(out _, out var major, out _);
+            Assert.NotEmpty(major);
+            Assert.All(major, t => Assert.Equal(Math.Round(Math.Log10(2 * t)), Math.Log10(2 * t), 6));
+        }
+
+        [Fact]
         public void MeasurementModeReportsTheMultitoneFigures()
         {
             var form = new DistortForm();
@@ -247,6 +266,30 @@ namespace Wave.Tests
             form.OnSetNoise();
             form.matchTask.Wait();
             Assert.InRange(form.result.rmsDelta, clean - 1, clean + 1);
+
+            // Brown noise is shaped for the rate given, not the one before it.
+            var first = new NoiseForm { type = SignalGeneratorType.SawTooth, noiseLevel = 1 };
+            var again = new NoiseForm { type = SignalGeneratorType.SawTooth, noiseLevel = 1 };
+            first.setTransform(96000);
+            again.setTransform(96000);
+            again.setTransform(96000);
+            for (int i = 0; i < 100; i++)
+                Assert.Equal(again.transformSample(0, i), first.transformSample(0, i));
+        }
+
+        [Fact]
+        public void SettingsWindowsHideOnlyWhenTheUserClosesThem()
+        {
+            var onFormClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (Form settings in new Form[] { new NoiseForm(), new JitterForm() })
+            {
+                var user = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                var exit = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+                onFormClosing.Invoke(settings, new object[] { user });
+                onFormClosing.Invoke(settings, new object[] { exit });
+                Assert.True(user.Cancel);
+                Assert.False(exit.Cancel, settings.Text);
+            }
         }
 
         [Fact]
@@ -281,6 +324,9 @@ namespace Wave.Tests
         {
             var form = new DistortForm();
             form.LoadFile(Write("short.wav", Signal(Rate / 4)), true);
+            form.player.Stop();
+            int unnamed = 0;
+            form.player.OnStateChange += (p, driver, state, isPlaying, vol, pos, size) => { if (driver == null) Interlocked.Increment(ref unnamed); };
             foreach (var device in DistortForm.Devices())
             {
                 form.Driver = device.Item2;
@@ -294,6 +340,7 @@ namespace Wave.Tests
                 Assert.StartsWith("Stopped", form.playStatus);
                 Assert.True(form.player.IsStopped);
             }
+            Assert.Equal(0, unnamed);
         }
     }
 }
