@@ -333,7 +333,7 @@ namespace Wave.Tests
                 form.Play(form.refData, form.refRate);
                 Assert.True(form.playing);
                 var watch = Stopwatch.StartNew();
-                while (form.playing && watch.ElapsedMilliseconds < 5000)
+                while ((form.playing || !form.playStatus.StartsWith("Stopped")) && watch.ElapsedMilliseconds < 5000)
                     Thread.Sleep(20);
                 Assert.False(form.playing, device.Item1);
                 Assert.True(watch.ElapsedMilliseconds >= 150, device.Item1 + " played faster than real time");
