@@ -592,9 +592,9 @@ namespace Wave
 				// interpolation between the two neighbouring samples. The loop stops before the
 				// last pair would go out of range, so the tail stays zero.
 				idx = (drift * i) + i;
-				int DASH_WAVE = ((int)idx);
-				if (DASH_WAVE < 0 || DASH_WAVE >= data.Length - 1) break;
-				data[p++] = L1[DASH_WAVE + 1] * (idx - DASH_WAVE) + L1[DASH_WAVE] * (1 - (idx - DASH_WAVE));
+				int whole = ((int)idx);
+				if (whole < 0 || whole >= data.Length - 1) break;
+				data[p++] = L1[whole + 1] * (idx - whole) + L1[whole] * (1 - (idx - whole));
 			}
 
 			L1 = data;

@@ -198,9 +198,9 @@ namespace Wave
                     {
                         // Both plans share the real buffer. The forward transform reads it, and
                         // the backward one overwrites it with the cepstrum from cep.
-                        using (var p = FFTW.NET.FftwPlanRC.Create(rpin, cpin1, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount))
+                        using (var forward = FFTW.NET.FftwPlanRC.Create(rpin, cpin1, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount))
                         {
-                            using (var i = FFTW.NET.FftwPlanRC.Create(rpin, cpin2, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount))
+                            using (var inverse = FFTW.NET.FftwPlanRC.Create(rpin, cpin2, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount))
                             {
                                 for (int k = 0; (k < npts) && (j < gap) && (j < mysteps); k += gap, j++)
                                 {
@@ -215,7 +215,7 @@ namespace Wave
                                     if (howbig < n)
                                         Array.Clear(real, howbig, real.Length - howbig);
 
-                                    p.Execute();
+                                    forward.Execute();
 
                                     for (int q = 0; q < n / 2; q++)
                                     {
@@ -225,7 +225,7 @@ namespace Wave
                                         cep[q] = Complex.Log(simdv1[q]);
                                     }
 
-                                    i.Execute();
+                                    inverse.Execute();
 
                                     for (int q = 0; q < real.Length / 2; q++)
                                     {
@@ -713,7 +713,7 @@ namespace Wave
             // and freq 48000 gives bin 409.
             int start = cutoff == 0 ? fft_size : (int)((double)cutoff * fft_size / freq);
 
-            var _300 = (int)((double)settings.EQFreqfrom * fft_size / freq);
+            var fromBin = (int)((double)settings.EQFreqfrom * fft_size / freq);
             double[] sp = Spectrum(LL, LL.Length, fft_size, true, false, false, 0, false, settings.eqWindow);
 
             double[] wd = new double[coeff.Length];
@@ -722,7 +722,7 @@ namespace Wave
                 // Bins below the threshold level or below the EQ start frequency are left at
                 // unity. Other bins use the dB correction converted to linear gain, where +6 dB
                 // becomes about 2.0.
-                if ((sp[j] < threshold || j < _300))
+                if ((sp[j] < threshold || j < fromBin))
                     wd[j] = 1;
                 else
                     wd[j] = Math.Pow(10, coeff[j] / 20.0);

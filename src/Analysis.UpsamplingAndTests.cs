@@ -38,48 +38,46 @@ namespace Wave {
             double cola = settings.FFTFilterCOLA(settings.ResamplingWindow, fftSizeMinimal, 1000000);
             // These two sizes are overwritten below; the loop that follows sets the sizes that are
             // used.
-            int final_fft_size = (int)(freqFrom * (long)cola / gcf);
-            int initial_fft_size = (int)(freqTo * (long)cola / gcf);
+            int input_fft_size = (int)(freqFrom * (long)cola / gcf);
+            int output_fft_size = (int)(freqTo * (long)cola / gcf);
 
-            int initialFFTSize__ = freqFrom / (int)gcf;
-            int finalFFTSize__ = freqTo / (int)gcf;
+            int inputFFTSize = freqFrom / (int)gcf;
+            int outputFFTSize = freqTo / (int)gcf;
 
             // Both reduced sizes are doubled together until the input frame reaches 65536, so
             // their ratio stays freqFrom:freqTo. For 147:160 this gives 301056 and 327680.
-            while (initialFFTSize__ < fftSizeMinimal) {
-                initialFFTSize__ *= 2;
-                finalFFTSize__ *= 2;
+            while (inputFFTSize < fftSizeMinimal) {
+                inputFFTSize *= 2;
+                outputFFTSize *= 2;
             }
 
-            // The names cross over here: final_fft_size becomes the input-side length and
-            // initial_fft_size the output-side length.
-            final_fft_size = initialFFTSize__;
-            initial_fft_size = finalFFTSize__;
+            input_fft_size = inputFFTSize;
+            output_fft_size = outputFFTSize;
 
             // The output buffer is longer than the resampled length by four output frames, so the
             // last overlapping frames can be added past the end without running off the array.
-            double[] dest = new double[(int)Math.Ceiling((double)L1.Length * freqTo / freqFrom) + initial_fft_size * fftSizeHopFactor];
-            double[] window1 = settings.GetFFTWindow(final_fft_size, settings.ResamplingWindow, true);
+            double[] dest = new double[(int)Math.Ceiling((double)L1.Length * freqTo / freqFrom) + output_fft_size * fftSizeHopFactor];
+            double[] window1 = settings.GetFFTWindow(input_fft_size, settings.ResamplingWindow, true);
 
             // Input hop is frame size / cola, so each sample is covered by about cola frames. The
             // sum is divided by cola again at the end.
-            int overlap = (int)(final_fft_size / cola);
-            double winFactor = settings.FFTWindowFactor(settings.ResamplingWindow, final_fft_size);
+            int overlap = (int)(input_fft_size / cola);
+            double winFactor = settings.FFTWindowFactor(settings.ResamplingWindow, input_fft_size);
 
             // Final output length, truncated toward zero. L1 is cut or grown to this length at the
             // end.
             int len = (int)((double)L1.Length * freqTo / freqFrom);
             int F1 = 0;
-            int F2 = final_fft_size;
+            int F2 = input_fft_size;
             // The output is read starting F3 samples in. The first frame begins a full frame
             // before the input, at -F2, and this offset skips its lead-in.
-            int F3 = initial_fft_size;
+            int F3 = output_fft_size;
             int F2_FFT_OFFSET = 0;
 
-            using (var input0 = new FFTW.NET.AlignedArray<double>(32, final_fft_size))
-            using (var output0 = new FFTW.NET.AlignedArray<Complex>(32, final_fft_size / 2 + 1))
-            using (var output2 = new FFTW.NET.AlignedArray<Complex>(32, initial_fft_size / 2 + 1))
-            using (var input2 = new FFTW.NET.AlignedArray<double>(32, initial_fft_size))
+            using (var input0 = new FFTW.NET.AlignedArray<double>(32, input_fft_size))
+            using (var output0 = new FFTW.NET.AlignedArray<Complex>(32, input_fft_size / 2 + 1))
+            using (var output2 = new FFTW.NET.AlignedArray<Complex>(32, output_fft_size / 2 + 1))
+            using (var input2 = new FFTW.NET.AlignedArray<double>(32, output_fft_size))
             using (var planForward = FFTW.NET.FftwPlanRC.Create(input0, output0, FFTW.NET.DftDirection.Forwards, FFTW.NET.PlannerFlags.Measure, Environment.ProcessorCount))
             using (var planBackward = FFTW.NET.FftwPlanRC.Create(input2, output2, FFTW.NET.DftDirection.Backwards, FFTW.NET.PlannerFlags.Measure, Environment.ProcessorCount)) {
                 unsafe {
@@ -102,7 +100,7 @@ namespace Wave {
                         for (int i = 0; i < output2.Length; i++) _forward2[i] = 0.0;
                         for (int i = 0; i < input0.Length; i++) forward0[i] = 0.0;
 
-                        int frameSize = Math.Min(final_fft_size, L1.Length - offset);
+                        int frameSize = Math.Min(input_fft_size, L1.Length - offset);
                         if (offset < 0) {
                             int j = 0;
                             // Negative source indices fall before the start of the signal and are
@@ -119,22 +117,22 @@ namespace Wave {
 
                         planForward.Execute();
                         // Only the lower input bins are copied into the larger output spectrum.
-                        // The bins that are dropped scale with 800 * final_fft_size / freqFrom,
+                        // The bins that are dropped scale with 800 * input_fft_size / freqFrom,
                         // which removes content near the old band edge before the inverse
                         // transform.
-                        Buffer.MemoryCopy(_forward0, _forward2, output2.Length * sizeof(Complex), (output0.Length - (800 * final_fft_size / freqFrom)) * sizeof(Complex));
+                        Buffer.MemoryCopy(_forward0, _forward2, output2.Length * sizeof(Complex), (output0.Length - (800 * input_fft_size / freqFrom)) * sizeof(Complex));
 
                         // The unnormalised inverse transform multiplies by the frame length. The
-                        // final scale divides by final_fft_size and cola, and multiplies by the
+                        // final scale divides by input_fft_size and cola, and multiplies by the
                         // window factor.
                         planBackward.Execute();
                         for (int j = 0; j < input2.Length; j++) dest[F2_FFT_OFFSET + j] += forward2[j];
 
 
                         // The output position is worked out from the frame count rather than added
-                        // up hop by hop. This stops rounding from piling up when initial_fft_size
+                        // up hop by hop. This stops rounding from piling up when output_fft_size
                         // / cola is not a whole number.
-                        F2_FFT_OFFSET = (int)(initial_fft_size * (double)forwardMods / cola);
+                        F2_FFT_OFFSET = (int)(output_fft_size * (double)forwardMods / cola);
 
                         offset += overlap;
                         forwardMods++;
@@ -147,7 +145,7 @@ namespace Wave {
             Array.Resize(ref L1, len);
 
             for (int i = 0; i < L1.Length; i++) {
-                L1[i] = dest[i + F3] * winFactor / cola / final_fft_size;
+                L1[i] = dest[i + F3] * winFactor / cola / input_fft_size;
             }
 
         }
@@ -684,8 +682,8 @@ namespace Wave {
             var waveform = GenerateSineWave(500, 48000, 0.5, 480000, 24);
             var d = new[] { 0, -1, -6, -10, -30, -60, -90, -120, -150, -180 };
             float[] ret = new float[waveform.Length];
-            foreach (var _ in d) {
-                double aa = Math.Pow(10, (_ / 20.0));
+            foreach (var db in d) {
+                double aa = Math.Pow(10, (db / 20.0));
                 for (int i = 0; i < waveform.Length; i++) {
                     // Quantises to 16-bit before the float round trip through each attenuation in
                     // dB. For -6 dB, aa is about 0.501.

@@ -411,13 +411,13 @@ namespace Wave
 
 		public double ComputeLargeOffset( ref double[] L, ref double[] L1, int incr, int freq, int pos )
 		{
-			double[] L_ = new double[incr];
-			double[] L1_ = new double[incr];
+			double[] L_trim = new double[incr];
+			double[] L1_trim = new double[incr];
 			int data_length = 0;
-			PadArrays( ref L_, ref L1_, ref data_length );
-			Array.Copy( L, 0, L_, 0, incr );
-			Array.Copy( L1, 0, L1_, 0, incr );
-			var corr = CrossCorrelate( L_, L1_, incr, 0, freq, true );
+			PadArrays( ref L_trim, ref L1_trim, ref data_length );
+			Array.Copy( L, 0, L_trim, 0, incr );
+			Array.Copy( L1, 0, L1_trim, 0, incr );
+			var corr = CrossCorrelate( L_trim, L1_trim, incr, 0, freq, true );
 			double start = findOffset( L, L1, 0, (int)corr.Item1, incr, incr, freq, 0);
 			return corr.Item1 + start;
 		}
@@ -592,7 +592,7 @@ namespace Wave
 		public unsafe double[,] Spectrogram( double[] L, int pts, int fft_size, int steps, bool bLog = true, bool bPhase = false, bool bColor = true, double minZ = -200, double maxZ = 0 )
 		{
 			int SpectrumBin_Pts = StatsHelper.powerof2( fft_size );
-			var pts_ = Math.Min( pts, L.Length );
+			var npts = Math.Min( pts, L.Length );
 			var window = settings.GetFFTWindow( SpectrumBin_Pts, settings.SpectrogramWindow, true );
 			var fft_window_factor = settings.FFTWindowFactor( settings.SpectrogramWindow, SpectrumBin_Pts );
 			double max_val = 0;
@@ -610,9 +610,9 @@ namespace Wave
 			{
 				var _spectrum = (double*)spectrum.Pointer;
 				var _result1 = (System.Numerics.Complex*)result1.Pointer;
-				for ( int i = 0; i < pts_ && index < spectrumBins ; index++ )
+				for ( int i = 0; i < npts && index < spectrumBins ; index++ )
 				{
-					var len = Math.Min( SpectrumBin_Pts, pts_ - i );
+					var len = Math.Min( SpectrumBin_Pts, npts - i );
 
 					for ( int j = 0; j < len; j++ )
 						_spectrum[j] = L[j + i] * window[j];

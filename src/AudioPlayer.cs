@@ -199,12 +199,12 @@ namespace Wave
                         NAudio.CoreAudioApi.MMDevice mmDevice = null;
                         string dev_name = driver;
 
-                        foreach (var wasapy in mdevEnum.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active))
+                        foreach (var endpoint in mdevEnum.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active))
                         {
-                            if (wasapy.ID == driver)
+                            if (endpoint.ID == driver)
                             {
-                                mmDevice = wasapy;
-                                dev_name = wasapy.FriendlyName;
+                                mmDevice = endpoint;
+                                dev_name = endpoint.FriendlyName;
                             }
                         }
                         NAudio.CoreAudioApi.AudioClientShareMode shareMode = settings.WASAPIShared ? NAudio.CoreAudioApi.AudioClientShareMode.Shared : NAudio.CoreAudioApi.AudioClientShareMode.Exclusive;

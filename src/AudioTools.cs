@@ -75,7 +75,7 @@ namespace Wave
             int fftSize = StatsHelper.powerof2(nTaps + outputBlockSize - 1);
 
             // Output accumulator sized for the signal plus two FFT lengths and the taps, so the
-            // overlap-add writes at cput = framee and up to fftSize past it never run off the end,
+            // overlap-add writes at cput = frame and up to fftSize past it never run off the end,
             // even for the block that starts past the last sample.
             double[] fftBuffer = new double[Signal.Length + fftSize * 2 + nTaps];
 
@@ -96,19 +96,19 @@ namespace Wave
                 plan.Execute();
 
                 // The loop runs one block beyond the end of the signal so the tail of the last
-                // convolution is added in. last_ptr is zero here, so framee starts at 0 and the
+                // convolution is added in. last_ptr is zero here, so frame starts at 0 and the
                 // negative-index branch below is never taken.
-                for (int framee = -last_ptr; framee < Signal.Length + outputBlockSize; framee += outputBlockSize)
+                for (int frame = -last_ptr; frame < Signal.Length + outputBlockSize; frame += outputBlockSize)
                 {
                     CheckAbort(evCancel);
 
-                    var take = Math.Min(outputBlockSize, Signal.Length - framee);
+                    var take = Math.Min(outputBlockSize, Signal.Length - frame);
                     if (take < 0)
                         take = 0;
 
-                    if (framee < 0)
+                    if (frame < 0)
                     {
-                        int ff = 0, k = framee;
+                        int ff = 0, k = frame;
                         for (i = 0; i < take; i++)
                         {
                             if (k < 0)
@@ -124,7 +124,7 @@ namespace Wave
                     {
                         for (i = 0; i < take; i++)
                         {
-                            timeDomainBuffer2[i] = Signal[i + framee];
+                            timeDomainBuffer2[i] = Signal[i + frame];
                         }
                     }
 
@@ -144,7 +144,7 @@ namespace Wave
 
                     ifft.Execute();
 
-                    cput = framee + last_ptr;
+                    cput = frame + last_ptr;
                     for (i = 0; i < fftSize; i++)
                     {
                         fftBuffer[i + cput] += timeDomainBuffer2[i];    // Add overlaps
@@ -195,19 +195,19 @@ namespace Wave
 
                 // Frames start nTaps - 1 samples before the signal so the first block's discarded,
                 // aliased head covers only zero padding.
-                for (int framee = -overlapBlockSize; framee < Signal.Length; framee += outputBlockSize)
+                for (int frame = -overlapBlockSize; frame < Signal.Length; frame += outputBlockSize)
                 {
                     CheckAbort(evCancel);
 
                     // Each overlap-save frame reads a full fftSize of input, not just one output
                     // block, because its first nTaps - 1 results are circular-convolution garbage.
-                    var take = Math.Min(fftSize, Signal.Length - framee);
+                    var take = Math.Min(fftSize, Signal.Length - frame);
                     if (take < 0)
                         take = 0;
                     
-                    if (framee < 0)
+                    if (frame < 0)
                     {
-                        int ff = 0, k = framee;
+                        int ff = 0, k = frame;
                         for (i = 0; i < take; i++)
                         {
                             if (k < 0)
@@ -223,7 +223,7 @@ namespace Wave
                     {
                         for (i = 0; i < take; i++)
                         {
-                            timeDomainBuffer2[i] = Signal[i + framee];
+                            timeDomainBuffer2[i] = Signal[i + frame];
                         }
                     }
 
@@ -245,7 +245,7 @@ namespace Wave
                     // the output.
                     for (i = nTaps - 1; i < fftSize; i++)
                     {
-                        fftBuffer[i + framee] = timeDomainBuffer2[i];
+                        fftBuffer[i + frame] = timeDomainBuffer2[i];
                     }
                 }
 
@@ -298,17 +298,17 @@ namespace Wave
                 EnumerableExtensionsEx.Clear(timeDomainBuffer, FirCoeff.Length, timeDomainBuffer.Length - FirCoeff.Length);
                 plan.Execute();
 
-                for (int framee = -overlapBlockSize; framee < Signal.Length + overlapBlockSize; framee += stepSize)
+                for (int frame = -overlapBlockSize; frame < Signal.Length + overlapBlockSize; frame += stepSize)
                 {
                     CheckAbort(evCancel);
 
-                    var take = Math.Min(inputBlockSize, Signal.Length - framee);
+                    var take = Math.Min(inputBlockSize, Signal.Length - frame);
                     if (take < 0)
                         take = 0;
 
-                    if (framee < 0)
+                    if (frame < 0)
                     {
-                        int ff = 0, k = framee;
+                        int ff = 0, k = frame;
                         for (i = 0; i < take; i++)
                         {
                             if (k < 0)
@@ -324,7 +324,7 @@ namespace Wave
                     {
                         for (i = 0; i < take; i++)
                         {
-                            timeDomainBuffer2[i] = Signal[i + framee] * win[i];
+                            timeDomainBuffer2[i] = Signal[i + frame] * win[i];
                         }
                     }
 
@@ -346,7 +346,7 @@ namespace Wave
                     {
                         // Each frame adds the whole fftSize-long convolution result, so the
                         // overlap tails of the window-shaped blocks sum into a continuous signal.
-                        fftBuffer[i + framee + overlapBlockSize] += timeDomainBuffer2[i];    // Add overlaps
+                        fftBuffer[i + frame + overlapBlockSize] += timeDomainBuffer2[i];    // Add overlaps
                     }
                 }
 
@@ -421,13 +421,13 @@ namespace Wave
 
                 // Frames step by half a block, so each sample is covered by two windowed frames
                 // that overlap by 50 percent.
-                for (int framee = 0; framee < Signal.Length; framee += outputBlockSize / 2)
+                for (int frame = 0; frame < Signal.Length; frame += outputBlockSize / 2)
                 {
-                    var take = Math.Min(outputBlockSize, Signal.Length - framee);
+                    var take = Math.Min(outputBlockSize, Signal.Length - frame);
 
                     for (i = 0; i < take; i++)
                     {
-                        pTimeDomainBuffer2[i] = Signal[i + framee] * fWin[i];
+                        pTimeDomainBuffer2[i] = Signal[i + frame] * fWin[i];
                     }
 
                     for (i = take; i < timeDomainBuffer2.Length; i++)
@@ -446,11 +446,11 @@ namespace Wave
                     
                     // The end is clamped so the last frames do not write past the accumulator,
                     // which has no spare room beyond the signal and the tail.
-                    int end = Math.Min(fftBuffer.Length - framee, fftSize);
+                    int end = Math.Min(fftBuffer.Length - frame, fftSize);
 
                     for (i = 0; i < end; i++)
                     {
-                        fftBuffer[i + framee] += pTimeDomainBuffer2[i];    // Add overlaps
+                        fftBuffer[i + frame] += pTimeDomainBuffer2[i];    // Add overlaps
                     }
                 }
 
@@ -1065,17 +1065,17 @@ namespace Wave
             {
                 // Frames begin a full FFT length before the signal and end one after it, so every
                 // sample is covered by the full set of overlapping windows.
-                for (int framee = -last_frame; framee < Signal.Length + last_frame; framee += stepSize)
+                for (int frame = -last_frame; frame < Signal.Length + last_frame; frame += stepSize)
                 {
                     CheckAbort(evCancel);
 
-                    var take = Math.Min(inputBlockSize, Signal.Length - framee);
+                    var take = Math.Min(inputBlockSize, Signal.Length - frame);
                     if (take < 0)
                         take = 0;
 
-                    if (framee < 0)
+                    if (frame < 0)
                     {
-                        int ff = 0, k = framee;
+                        int ff = 0, k = frame;
                         for (i = 0; i < take; i++)
                         {
                             if (k < 0)
@@ -1091,7 +1091,7 @@ namespace Wave
                     {
                         for (i = 0; i < take; i++)
                         {
-                            timeDomainBuffer[i] = Signal[i + framee] * win[i];
+                            timeDomainBuffer[i] = Signal[i + frame] * win[i];
                         }
                     }
                     
@@ -1112,9 +1112,9 @@ namespace Wave
 
                     for (i = 0; i < timeDomainBuffer.Length; i++)
                     {
-                        // The write position is offset by last_frame so the negative framee of the
+                        // The write position is offset by last_frame so the negative frame of the
                         // leading frames maps to index 0 or later.
-                        fftBuffer[i + framee + last_frame] += timeDomainBuffer[i];    // Add overlaps
+                        fftBuffer[i + frame + last_frame] += timeDomainBuffer[i];    // Add overlaps
                     }
                 }
                 for (i = 0; i < Signal.Length; i++)
@@ -1144,16 +1144,16 @@ namespace Wave
             // After dividing out the GCD, the ratio of input FFT length to output FFT length is
             // srcRate : dstRate. Both are doubled together until the input length reaches 65536,
             // so the ratio is kept. For factor 2 the result is 65536 and 131072.
-            int outputBlockSize2 = srcRate / (int)gcd;
-            int ii = dstRate / (int)gcd;
+            int inputFFTSize = srcRate / (int)gcd;
+            int outputFFTSize = dstRate / (int)gcd;
             
-            while (outputBlockSize2 < 65536)
+            while (inputFFTSize < 65536)
             {
-                outputBlockSize2 *= 2;
-                ii *= 2;
+                inputFFTSize *= 2;
+                outputFFTSize *= 2;
             }
-            int nTaps = outputBlockSize2;
-            int outputBlockSize = ii;
+            int nTaps = inputFFTSize;
+            int outputBlockSize = outputFFTSize;
             
             double[] fftBuffer = new double[(int)Math.Ceiling((double)L1.Length * dstRate / srcRate) + outputBlockSize * 4];
             double[] fWin = settings.GetFFTWindow(nTaps, settings.ResamplingWindow);
@@ -1181,13 +1181,13 @@ namespace Wave
                 var fap2 = (Complex*)frequencyDomainBuffer2.Pointer;
 
                 int frameNo = 1;
-                for (int framee = -last_frame; framee < L1.Length; framee += FIRStepSize)
+                for (int frame = -last_frame; frame < L1.Length; frame += FIRStepSize)
                 {
-                    var take = Math.Min(inputBlockSize, L1.Length - framee);
+                    var take = Math.Min(inputBlockSize, L1.Length - frame);
 
-                    if (framee < 0)
+                    if (frame < 0)
                     {
-                        int ff = 0, k = framee;
+                        int ff = 0, k = frame;
                         for (i = 0; i < take; i++)
                         {
                             if (k < 0)
@@ -1203,7 +1203,7 @@ namespace Wave
                     {
                         for (i = 0; i < take; i++)
                         {
-                            tap[i] = L1[i + framee] * fWin[i];
+                            tap[i] = L1[i + frame] * fWin[i];
                         }
                     }
                     
@@ -1265,12 +1265,12 @@ namespace Wave
             double[] fftBuffer = new double[(int)Math.Ceiling((double)L1.Length * dstRate / srcRate)];
 
             int count = 0;
-            for (int framee = 0; framee < L1.Length; framee++)
+            for (int frame = 0; frame < L1.Length; frame++)
             {
                 // Zero-stuffing: each input sample is placed every upsampleFactor positions with
                 // the gaps left at zero, and multiplied by the factor to make up for the energy
                 // the zeros spread out.
-                fftBuffer[count] = L1[framee] * upsampleFactor;
+                fftBuffer[count] = L1[frame] * upsampleFactor;
 
                 count += upsampleFactor;
             }

@@ -61,12 +61,12 @@ namespace Wave
 
         /// <summary>
         /// Rebuilds TIE from the current settings, one delegate per non-zero source, and stores
-        /// anal for those delegates to use. Each magnitude is divided by two sample periods: 1 ns
-        /// at 48000 Hz gives 1e-9 / (2 / 48000) = 2.4e-5.
+        /// analysis for those delegates to use. Each magnitude is divided by two sample periods:
+        /// 1 ns at 48000 Hz gives 1e-9 / (2 / 48000) = 2.4e-5.
         /// </summary>
-        public void setTransform(int freq, ref Analysis anal, int size=65536)
+        public void setTransform(int freq, ref Analysis analysis, int size=65536)
         {
-            an = anal;
+            an = analysis;
             List<Func<double, int, double, double, double, double>> j = new List<Func<double, int, double, double, double, double>>();
             sampleRate = freq;
             // Reseeds with a fixed seed, so every call starts the same random sequence.
