@@ -329,7 +329,7 @@ namespace Wave
 
 				for (int i = 0; i < l; i++)
 				{
-					rms1 += L[i] * L[i] * 2 * Math.Pow(10, 0.24500000000000002);
+					rms1 += L[i] * L[i] * 2 * Math.Pow(10, 4.9 / 20);
 				}
 				rms1 = Math.Sqrt(rms1 / l);
 				ret = rms1;
@@ -592,7 +592,7 @@ namespace Wave
 				// interpolation between the two neighbouring samples. The loop stops before the
 				// last pair would go out of range, so the tail stays zero.
 				idx = (drift * i) + i;
-				int whole = ((int)idx);
+				int whole = (int)idx;
 				if (whole < 0 || whole >= data.Length - 1) break;
 				data[p++] = L1[whole + 1] * (idx - whole) + L1[whole] * (1 - (idx - whole));
 			}
@@ -683,7 +683,7 @@ namespace Wave
 			int gidx = 0;
 			// Three extra blocks of room let the last hops, which start near the end of the input,
 			// add a whole output block without running past the array.
-			double[] tmp = new double[excess + (int)(fft_size1 * 3)];
+			double[] tmp = new double[excess + fft_size1 * 3];
 			int zsz = fft_size1;
 			int zsz2 = (int)((long)zsz * freqTo / freqFrom);
 			using (AlignedArray<double> gL1 = new AlignedArray<double>(32, fft_size1))
@@ -693,10 +693,10 @@ namespace Wave
 			using (FftwPlanRC p = FftwPlanRC.Create(gL1, fL1, DftDirection.Forward, PlannerFlags.Measure, Environment.ProcessorCount),
 				p1 = FftwPlanRC.Create(gL1b, fL1b, DftDirection.Backward, PlannerFlags.Measure, Environment.ProcessorCount))
 			{
-				double* pa = (double*)(void*)gL1.Pointer;
-				Complex* qa = (Complex*)(void*)fL1.Pointer;
-				double* pb = (double*)(void*)gL1b.Pointer;
-				Complex* qb = (Complex*)(void*)fL1b.Pointer;
+				double* pa = (double*)gL1.Pointer;
+				Complex* qa = (Complex*)fL1.Pointer;
+				double* pb = (double*)gL1b.Pointer;
+				Complex* qb = (Complex*)fL1b.Pointer;
 
 				int first_batch = 1;
 				// Starting one block before zero means the first real samples are covered by full
@@ -766,7 +766,7 @@ namespace Wave
 		{
 			for (int j = 0; j < tmp_resized.Length; j++)
 			{
-				int idx = (int)(double)j;
+				int idx = j;
 				if (idx >= 0 && idx < tmp_fd.Length - 1)
 				{
 					tmp_resized[j] = tmp_fd[idx];
@@ -781,10 +781,10 @@ namespace Wave
 			//filter BEFORE converting from higher to lower frequency
 			AudioTools.LPFilter(ref L1, (int)freqFrom, (int)(freqTo / 2) - 1000, 500, 0.0001);
 
-			double[] tmp = new double[(int)(L1.Length * (double)freqTo / (double)freqFrom)];
+			double[] tmp = new double[(int)(L1.Length * freqTo / freqFrom)];
 
 			double counter = 0;
-			double inc = (double)freqFrom / (double)freqTo;
+			double inc = freqFrom / freqTo;
 
 			for (int j = 0; j < tmp.Length; j++)
 			{

@@ -50,7 +50,7 @@ namespace Wave
 
 
             double a1, b1, c;
-            a1 = (double)freqFrom;
+            a1 = freqFrom;
             // The step ratio b1 is chosen so that b1 raised to num_freqs reaches freqTo -
             // freqFrom. For example, with 14 to 24000 Hz and 32 tones, b1 = exp(ln(23986)/32),
             // which is about 1.37.
@@ -66,8 +66,7 @@ namespace Wave
                 if ((j & 1) == 0)
                     g *= b1;
                 else g *= c;
-                double jitter = 0;
-                double freq = g + a1 + jitter;
+                double freq = g + a1;
                 // Tones closer to Nyquist than one step are dropped, so fewer than num_freqs tones
                 // may be produced.
                 if (freq >= sampleRate / 2 - b1)
@@ -125,14 +124,11 @@ namespace Wave
                     for (int i = 0; i < bins.Length; i++)
                     {
                         int idx = bins[i];
-                        double amp_i =  amp;
-                        {
-                            src[idx] = amp_i * ph[i];
-                            // The conjugate is mirrored at fft_size - idx so the inverse transform
-                            // is real. idx must be between 1 and fft_size - 1, or the write goes
-                            // out of range.
-                            src[fft_size - idx] = Complex.Conjugate(src[idx]);
-                        }
+                        src[idx] = amp * ph[i];
+                        // The conjugate is mirrored at fft_size - idx so the inverse transform
+                        // is real. idx must be between 1 and fft_size - 1, or the write goes out
+                        // of range.
+                        src[fft_size - idx] = Complex.Conjugate(src[idx]);
                     }
                     DFT.IFFT(faSrc, faDest, PlannerFlags.Measure, Environment.ProcessorCount);
                     for (int i = 0; i < fft_size && n + i < pts; i++)
@@ -154,7 +150,7 @@ namespace Wave
                     break;
                 }
             }
-            amp *= Math.Pow(10, (double)db / 20);
+            amp *= Math.Pow(10, db / 20);
             return amp;
         }
 
@@ -176,7 +172,7 @@ namespace Wave
             {
                 // The sign is negative when n has an odd number of adjacent 11 bit pairs. For
                 // example, n = 3 (binary 11) has one pair, so it gives -1.
-                int p = (NumberOfSetBits((long)(n << 1) & n) & 1) == 0 ? 1 : -1;
+                int p = (NumberOfSetBits((n << 1) & n) & 1) == 0 ? 1 : -1;
                 x[n] = p;
             }
 
@@ -186,7 +182,7 @@ namespace Wave
 
         private int rudinshapiro1(int N)
         {
-            if ((NumberOfSetBits((long)(N << 1) & N) & 1) == 0)
+            if ((NumberOfSetBits((N << 1) & N) & 1) == 0)
                 return 1;
             else
                 return -1;

@@ -20,11 +20,11 @@ namespace Wave
         {
             // The FFT length is rounded by powerof2, so n can differ from fft_size, and the output
             // width is n / 2 columns, not fft_size.
-            int n = (int)StatsHelper.powerof2(fft_size);
+            int n = StatsHelper.powerof2(fft_size);
             int npts = Math.Min(pts, L1.Length);
             npts = Math.Min(npts, L2.Length);
-            var window = settings.GetFFTWindow((int)n, settings.SpectrogramWindow, true);
-            var windowfactor = settings.FFTWindowFactor(settings.SpectrogramWindow, (int)n);
+            var window = settings.GetFFTWindow(n, settings.SpectrogramWindow, true);
+            var windowfactor = settings.FFTWindowFactor(settings.SpectrogramWindow, n);
             int j = 0;
             double[,] I = new double[steps, n / 2];
             int mysteps = steps;
@@ -176,7 +176,7 @@ namespace Wave
         /// <param name="fft_size">Size of FFT. Number of X pixels</param>
         public double[,] Cepstrogram(double[] L, int pts, int fft_size, bool bLog = true, bool bPhase = false)
         {
-            int n = (int)StatsHelper.powerof2(fft_size);
+            int n = StatsHelper.powerof2(fft_size);
             int npts = Math.Min(pts, L.Length);
             var window = settings.GetFFTWindow(n, settings.SpectrumWindow, true);
             int mysteps = n;
@@ -399,7 +399,7 @@ namespace Wave
                         left--;
                     if (left > freq)
                     {
-                        left_index = Math.Max(0, i - (int)left);
+                        left_index = Math.Max(0, i - left);
                         break;
                     }
                 }
@@ -469,19 +469,19 @@ namespace Wave
             // A second estimate is fitted directly on the time-domain samples after trimming.
             if (includeDC)
             {
-                weights = L.Take((int)n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
+                weights = L.Take(n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
 
-                var padc = MathNet.Numerics.Fit.Polynomial(L.Take((int)n).ToArray(), L1.Take((int)n).ToArray(), 1, MathNet.Numerics.LinearRegression.DirectRegressionMethod.QR);
+                var padc = MathNet.Numerics.Fit.Polynomial(L.Take(n).ToArray(), L1.Take(n).ToArray(), 1, MathNet.Numerics.LinearRegression.DirectRegressionMethod.QR);
                 pr[0] = padc[0];
                 pr[1] = padc[1];
                 pr[2] = 0;
             }
             else
             {
-                var features = L.Take((int)n).Select(k => new double[] { k }).ToArray();
-                var values = L1.Take((int)n).ToArray();
+                var features = L.Take(n).Select(k => new double[] { k }).ToArray();
+                var values = L1.Take(n).ToArray();
 
-                weights = L.Take((int)n).Zip(L1, (x, y) => 1.0).ToArray();
+                weights = L.Take(n).Zip(L1, (x, y) => 1.0).ToArray();
 
                 coeffs = MathNet.Numerics.LinearRegression.WeightedRegression.Weighted(features, values, weights);
 
@@ -564,9 +564,9 @@ namespace Wave
 
             if (includeDC)
             {
-                weights = L.Take((int)n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
+                weights = L.Take(n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
 
-                var padc2 = MathNet.Numerics.Fit.PolynomialWeighted(L.Take((int)n).ToArray(), L1.Take((int)n).ToArray(), weights, 1);
+                var padc2 = MathNet.Numerics.Fit.PolynomialWeighted(L.Take(n).ToArray(), L1.Take(n).ToArray(), weights, 1);
 
                 pl[0] = padc2[0];
                 pl[1] = padc2[1];
@@ -574,10 +574,10 @@ namespace Wave
             }
             else
             {
-                var features = L.Take((int)n).Select(k => new double[] { k }).ToArray();
-                var values = L1.Take((int)n).ToArray();
+                var features = L.Take(n).Select(k => new double[] { k }).ToArray();
+                var values = L1.Take(n).ToArray();
 
-                weights = L.Take((int)n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
+                weights = L.Take(n).Zip(L1, (x, y) => (x - y) == 0 ? 1 : (1 / Math.Abs(x - y))).ToArray();
 
 
                 coeffs = MathNet.Numerics.LinearRegression.WeightedRegression.Weighted(features, values, weights);
@@ -679,7 +679,7 @@ namespace Wave
 
         public void ApplyFreqCalibration(ref double[] LL, ref double[] L1, ref double[] RR, ref double[] R1, int freq, double[] coeff, int size, int cutoff, bool bPhase = false)
         {
-            int fft_size = (int)StatsHelper.powerof2(size);
+            int fft_size = StatsHelper.powerof2(size);
             // The FFT size is halved until the data holds at least four frames.
             while (LL.Length / fft_size < 4)
                 fft_size /= 2;
@@ -734,7 +734,7 @@ namespace Wave
 
             string eqConvolveWindow = settings.eqConvolveWindow;
 
-            var win2 = settings.GetFFTWindow((int)fft_size, eqConvolveWindow, true);
+            var win2 = settings.GetFFTWindow(fft_size, eqConvolveWindow, true);
             var COLA = settings.FFTFilterCOLA(eqConvolveWindow, fft_size, 1000000.0, 0);
 
             var scale = settings.FFTWindowFactor(eqConvolveWindow, fft_size);

@@ -265,8 +265,7 @@ namespace Wave {
             return true;
         }
         internal bool CreateChebyshevFiles(string path, double[] att, int min_size, int mx_size, ref double[] L, ref double[] L1) {
-            foreach (double cTemp in att) {
-                double c = cTemp;
+            foreach (double c in att) {
                 // Sizes double from min_size up to mx_size. p is log2 of the size, used only in
                 // the file name. L and L1 keep the last window built.
                 for (int i = min_size; i <= mx_size; i *= 2) {
@@ -609,7 +608,7 @@ namespace Wave {
                 // count, which is 39 passes. The result is negated because findOffset reports the
                 // opposite sign.
                 double nudgedOffset = 1 - (r.NextDouble() * 2);
-                Array.Copy(R8, L, L.Length); ;
+                Array.Copy(R8, L, L.Length);
                 tsc = nudgedOffset;
                 VariableDelay(ref L, tsc, offset, freq, L.Length);
                 double rms = Statistics.RootMeanSquare(L.Zip(R8, (x, y) => x - y));
@@ -702,7 +701,7 @@ namespace Wave {
                     
 
                     // phase[j] is in degrees.
-                    L[i] += amp * Math.Sin(Math.PI * 2  * i * freq[j] / sampleRate + +Math.PI * phase[j] / 180);
+                    L[i] += amp * Math.Sin(Math.PI * 2  * i * freq[j] / sampleRate + Math.PI * phase[j] / 180);
                 }
 
             if (dither > 0) {

@@ -211,7 +211,6 @@ namespace Wave
 				results = results.Where( x => x.Result.Item1 > 0.25 && x.Result.Item3 > 0.1 ).ToList( );
 			pos = results.Select( x => (double)x.Result.Item2 ).ToList( );
 			offsets = results.Select( x => x.Result.Item1 ).ToList( );
-			var avg_corr = results.Select( x => x.Result.Item3 ).ToList( );
 			bool done = true;
 			Tuple<double, double> fit = null;
 			int cb = 0;
@@ -226,8 +225,6 @@ namespace Wave
 				}
 
 				fit = SimpleRegression.Fit( pos.ToArray( ), offsets.ToArray( ) );
-				double ss = Math.Sqrt( fit.Item2 * fit.Item2 + 1 );
-
 				var offs1 = offsets;
 				var pos1 = pos;
 
@@ -316,7 +313,6 @@ namespace Wave
 
 			positions = results.Select( x => (double)x.Result.Item2 ).ToList( );
 			List<double> offsets = results.Select( x => x.Result.Item1 ).ToList( );
-			var coeff = results.Select( x => x.Result.Item3 ).ToList( );
 
 			Tuple<double, double> ab = null;
 			// remove outliers - using linear fit
@@ -349,17 +345,11 @@ namespace Wave
 			
 			Tuple<double, double> fit = null;
 
-			int cb = 0;
-
 			// build fit
 			fit = SimpleRegression.Fit( positions.ToArray( ), offsets.ToArray( ) );
 			// filter out noisy values
 
-			double ss = Math.Sqrt( fit.Item2 * fit.Item2 + 1 );
-
 			// cleanup error function - filter out noisy values - so linear regression is not affected
-			var offs1 = offsets;
-			var pos1 = positions;
 			
 			var residuals = offsets.Select( (x, i) => new {res = Math.Abs(x - (fit.Item1 + fit.Item2 * positions[i])), index=i});
 			var std = Statistics.StandardDeviation( residuals.Select( x => x.res ) ) * 3;
@@ -373,11 +363,8 @@ namespace Wave
 			// The filtered set replaces the raw one only when more than five points remain.
 			if ( offsets2.Count > 5 )
 			{
-				var count1 = offsets2.Count;
-				var count2 = offsets.Count;
 				offsets = offsets2;
 				positions = positions2;
-				cb++;
 			}
 			var spline = MathNet.Numerics.Interpolation.CubicSpline.InterpolateNatural( positions.ToArray( ), offsets.ToArray( ) );
 
@@ -486,11 +473,9 @@ namespace Wave
 		public double DB( double[] L1, double[] L2 )
 		{
 			double d = 0;
-			int index = 0;
 			for ( int i = 0; i < L1.Length && i < L2.Length; i++ )
 			{
 				d = d + (L1[i] - L2[i]) * ( L1[i] - L2[i] );
-				index++;
 			}
 			// The sum runs over the shorter array but is divided by L1's length, so a shorter L2
 			// lowers the result.
@@ -518,7 +503,6 @@ namespace Wave
 		public double DB( ref double[] L1, ref double[] L2, int freq, int weighting )
 		{
 			double d = 0;
-			int index = 0;
 			var fft_sz = 65536;
 			var weight = CreateAWeight( freq, fft_sz / 2 );
 
@@ -529,7 +513,6 @@ namespace Wave
 			for ( int i = 0; i < L1.Length && i < L2.Length; i++ )
 			{
 				d = d + (L1[i] - L2[i]) * (L1[i] - L2[i]);
-				index++;
 			}
 			d /= L1.Length;
 			d = Math.Sqrt( d );
@@ -575,8 +558,8 @@ namespace Wave
 			// correlation linear rather than circular. data_length keeps the longer original
 			// length.
 			var pow = StatsHelper.powerof2( L1.Length + L2.Length - 1 );
-			Array.Resize( ref L1, (int)pow );
-			Array.Resize( ref L2, (int)pow );
+			Array.Resize( ref L1, pow );
+			Array.Resize( ref L2, pow );
 		}
 
 		/// <summary>

@@ -386,10 +386,7 @@ namespace Wave
 
         private NAudio.Wave.SupportedWaveFormat GetSupportedWaveFormat(NAudio.Wave.WaveFormat fmt)
         {
-            var rate = fmt.SampleRate;
-            var bits = fmt.BitsPerSample;
-            var format = NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96S16;
-            return format;
+            return NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96S16;
         }
 
         /// <summary>

@@ -341,8 +341,7 @@ namespace Wave
 
                     ifft.Execute();
 
-                    int cput = 0;
-                    for (i = cput; i < last_frame; i++)
+                    for (i = 0; i < last_frame; i++)
                     {
                         // Each frame adds the whole fftSize-long convolution result, so the
                         // overlap tails of the window-shaped blocks sum into a continuous signal.
@@ -394,7 +393,7 @@ namespace Wave
 
                 for (i = 0; i < FirCoeff.Length; i++)
                 {
-                    pTimeDomainBuffer[i] = (double)FirCoeff[i];
+                    pTimeDomainBuffer[i] = FirCoeff[i];
                 }
 
                 EnumerableExtensionsEx.Clear(timeDomainBuffer, FirCoeff.Length, timeDomainBuffer.Length - FirCoeff.Length);
@@ -409,7 +408,7 @@ namespace Wave
                     factor += pFrequencyDomainBuffer[i].Magnitude;
                 }
 
-                factor /= (double)frequencyDomainBuffer.Length;
+                factor /= frequencyDomainBuffer.Length;
 
                 for (i = 0; i < frequencyDomainBuffer.Length; i++)
                 {
@@ -632,17 +631,14 @@ namespace Wave
                 
                 LogHash("3 LPF: SigInR", FftIn);
                 
-                var pFirCoeff = FirCoeff;
-                
                 // A Cosine23 window tapers the impulse response. The minus sign and the division
                 // by the length undo the phase convention in FillInFir and the unnormalised
                 // inverse FFT.
                 double[] win = settings.GetFFTWindow(FirCoeff.Length, "Cosine23");
-                var pSigInR = FftIn;
 
                 for (int i = 0; i < FirCoeff.Length; i++)
                 {
-                    pFirCoeff[i] = -pSigInR[i] * win[i] / FirCoeff.Length;
+                    FirCoeff[i] = -FftIn[i] * win[i] / FirCoeff.Length;
                 }
                 
                 LogHash("5 LPF: SigInR", FftIn);
@@ -768,7 +764,7 @@ namespace Wave
 
                 var end = (int)(((notch_s - notch_e) / 2.0) + notch_e);
                 // At least one bin is cleared even when the band rounds to zero.
-                FirOut.Clear(notch_s, Math.Max(1, (int)Math.Round((double)bandEnd)));
+                FirOut.Clear(notch_s, Math.Max(1, (int)Math.Round(bandEnd)));
 
 
                 for (int i = 0; i <= end; i++)
@@ -845,7 +841,7 @@ namespace Wave
             // Scale to the target bit depth with two codes of headroom, so adding up to ±1 LSB of
             // dither cannot push a full-scale sample past the limits. For 16 bits the scale is
             // 32766.
-            double fScale = Math.Pow(2, (double)(bits - 1)) - 2;
+            double fScale = Math.Pow(2, bits - 1) - 2;
             for (int i = 0; i < L.Length; i++)
             {
                 // The difference of two uniform values gives triangular (TPDF) noise in (-1, 1)
@@ -865,7 +861,7 @@ namespace Wave
         {
             if (L == null)
                 return false;
-            double fScale = Math.Pow(2, (double)(bits - 1)) - 2;
+            double fScale = Math.Pow(2, bits - 1) - 2;
             // The state is reset on each call so each buffer is shaped on its own. It is static,
             // so calls from several threads at once would share it.
             previous_dither = 0;
@@ -983,7 +979,6 @@ namespace Wave
 
           uint i;
 
-          double mnp;
           for (i = 0; i < HP192FILTER_TAP_NUM; ++i)
           {
               if (index == 0)
@@ -991,8 +986,7 @@ namespace Wave
               else
                   index--;
 
-            mnp = f.history[index] * filter_taps[i];
-            acc += mnp;
+            acc += f.history[index] * filter_taps[i];
           }
 
           return acc;
@@ -1003,7 +997,7 @@ namespace Wave
             if (L == null)
                 return false;
 
-            double fScale = Math.Pow(2, (double)(bits - 1)) - 2;
+            double fScale = Math.Pow(2, bits - 1) - 2;
             
             var f0 = new HP192Filter();
             var f1 = new HP192Filter();
@@ -1028,8 +1022,7 @@ namespace Wave
 
                 HP192Filter_put(ref f2, fDither);
                 fDither = HP192Filter_get(ref f2);
-                var samp = Math.Round(L[i] * fScale + fDither) / (fScale + 2);
-                L[i] = samp;
+                L[i] = Math.Round(L[i] * fScale + fDither) / (fScale + 2);
             }
 
             return true;

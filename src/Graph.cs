@@ -380,7 +380,7 @@ namespace Wave
 
 			// Remove the reverse permutation so the same pair isn't processed twice
 
-			_ = reports.Remove(compareName + "|" + refName);
+			reports.Remove(compareName + "|" + refName);
 
 			string reportName = kv.Value as string;
 			lblStatus.Text = string.Format("Generating report {0} / {1}", totalReports - reports.Count, totalReports);

@@ -43,13 +43,13 @@ namespace Wave
 
         public unsafe int _generateNoise(double beta, int N, ref double[] o)
         {
-            var Z = new Complex[(int)(N / 2 + 1)];
+            var Z = new Complex[N / 2 + 1];
             var g = new Normal(0, 1);
 
             //   init fftw inputs and outputs.
 
-            using (AlignedArray<Complex> X = new AlignedArray<Complex>(32, (int)(N / 2 + 1)))
-            using (AlignedArray<double> Y = new AlignedArray<double>(32, (int)(N)))
+            using (AlignedArray<Complex> X = new AlignedArray<Complex>(32, N / 2 + 1))
+            using (AlignedArray<double> Y = new AlignedArray<double>(32, N))
             {
                 var Xptr = (Complex*)X.Pointer;
                 var Yptr = (double*)Y.Pointer;

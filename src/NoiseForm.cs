@@ -47,8 +47,7 @@ namespace Wave
 			_filter = null;
 			if (type == SignalGeneratorType.SawTooth)
 			{
-				double R = 0.6;
-				_filter = BiQuadFilter.LowShelf(freq, 1000, (float)R, 80);
+				_filter = BiQuadFilter.LowShelf(freq, 1000, 0.6f, 80);
 			}
 			else if (type == SignalGeneratorType.Square)
 			{

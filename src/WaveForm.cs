@@ -298,7 +298,7 @@ namespace Wave
 
             int i = 0;
             double a = 0.0;
-            for (; i < sampleCount && i + (long)(ulong)pp < (long)(ulong)ep; i++)
+            for (; i < sampleCount && i + pp < ep; i++)
             {
 
                 // A volume fade has precedence; while it is running a seek fade waits, since both
