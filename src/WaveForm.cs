@@ -277,7 +277,7 @@ namespace Wave
         internal bool pause { get; set; } = false;
 
         /// <summary>
-        /// Обработка буфера воспроизведения
+        /// Fills the playback buffer.
         /// </summary>
         public int Read(float[] buffer, int offset, int sampleCount)
         { 
@@ -528,11 +528,11 @@ namespace Wave
         }
 
         /// <summary>
-        /// обработка говоря в буфер
+        /// Writes the samples into the buffer.
         /// </summary>
-        /// <param name="buffer">буфер, куда надо выводить данные</param>
-        /// <param name="offset">первый элемент буфера куда надо выводить нули, если кончились данные</param>
-        /// <param name="samples">сколько элементов буфера надо заполнить нулями, если кончились данные</param>
+        /// <param name="buffer">buffer to write the data to</param>
+        /// <param name="offset">first element of the buffer to write</param>
+        /// <param name="samples">how many frames to write; those past the end of the data are zeros</param>
         /// <returns></returns>
         public int Read(float[] buffer, int offset, int samples)
         {
