@@ -341,7 +341,6 @@ namespace Wave
 		internal double FindFreqOffsetSlope(ref double[] L, int sampleRate, int[] bins, int fft_size, out double offset)
 		{
 			double ret = 0;
-			double rms = Statistics.RootMeanSquare(L);
 
 			int w = (int)((double)sampleRate / 48000 * 1000 / 1048576 * fft_size);
 
@@ -419,8 +418,6 @@ namespace Wave
 
 		internal double[] ExtractFrequencyResponse(ref double[] L, int sampleRate, int[] bins, int fft_size, int last_freq = 0)
 		{
-			double rms = Statistics.RootMeanSquare(L);
-
 			if (last_freq == 0) last_freq = sampleRate / 2;
 			int w = (int)((double)sampleRate / 48000 * 1000 / 1048576 * fft_size);
 			int swidth = (int)((double)last_freq * fft_size / sampleRate);
@@ -581,7 +578,6 @@ namespace Wave
 		{
 			log.Debug(string.Format("Resample freq={0}, len={1}, drift={2}", freq, data_length, drift * 1000000 /* toPPM*/));
 
-			double ddata = Math.Abs(drift * L1.Length);
 			double[] data = new double[L1.Length];
 
 			int p = 0;

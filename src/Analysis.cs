@@ -55,7 +55,6 @@ namespace Wave
 
 		public bool isPhaseInverted( double[] L, double[] L1, int freq, int data_length, out double start_phs, out double start_inv, out bool large_error )
 		{
-			List<double> offs = new List<double>( );
 			var steps = 20;
 			large_error = false;
 			// Window length is a power of two derived from 500000 samples; if the data is too
@@ -94,7 +93,6 @@ namespace Wave
 				}
 			}
 
-			List<double> pos = new List<double>( );
 			var results = new List<Task<Tuple<double, int, double>>>( );
 			for ( int i = 0; i < data_length - incr ; i += incr_steps )
 			{
@@ -258,8 +256,6 @@ namespace Wave
 
 		public MathNet.Numerics.Interpolation.IInterpolation ComputeDriftSpline( double[] L, double[] L1, int freq, int data_length, out int inc, int steps, bool fractional, ref double error, ref double drift, bool bLinear, ref MathNet.Numerics.Interpolation.IInterpolation smooth_spline )
 		{
-			List<double> pos = new List<double>( );
-
 			int incr = StatsHelper.powerof2( 500_000 ); // 5 seconds of correlation window
 			data_length = Math.Min( L.Length, L1.Length);
 			// incr_steps here is data_length / steps and is never negative, so the branch below is
@@ -637,7 +633,6 @@ namespace Wave
 					spectrogram_av += d;
 				spectrogram_av /= result.Length;
 			}
-			var min_LSB = Math.Pow( 10, -7.5 );
 			for ( int i = 0; i <= result.GetUpperBound( 0 ); i++ )
 			{
 					for ( int j = 0; j <= result.GetUpperBound( 1 ); j++ )

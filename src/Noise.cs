@@ -43,7 +43,6 @@ namespace Wave
 
         public unsafe int _generateNoise(double beta, int N, ref double[] o)
         {
-            var Z = new Complex[N / 2 + 1];
             var g = new Normal(0, 1);
 
             //   init fftw inputs and outputs.
@@ -84,7 +83,6 @@ namespace Wave
             // normalise and shift output.
             var mx = o.Max();
             var mn = o.Min();
-            var mm = o.Average();
 
             // This maps min to 0 and max to 1; with a range of -2 to 2, a sample of 1 becomes
             // 0.75. It rebinds o through ref, so buff receives the new array.
