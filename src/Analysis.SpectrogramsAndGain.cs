@@ -719,10 +719,11 @@ namespace Wave
             double[] wd = new double[coeff.Length];
             for (int j = 0; j < wd.Length; j++)
             {
-                // Bins below the threshold level or below the EQ start frequency are left at
-                // unity. Other bins use the dB correction converted to linear gain, where +6 dB
-                // becomes about 2.0.
-                if ((sp[j] < threshold || j < fromBin))
+                // Bins where either spectrum is below the threshold level (sp[j] - coeff[j] is
+                // L1's when the coefficients are made here), or below the EQ start frequency, are
+                // left at unity. Other bins use the dB correction converted to linear gain, where
+                // +6 dB becomes about 2.0.
+                if ((sp[j] < threshold || sp[j] - coeff[j] < threshold || j < fromBin))
                     wd[j] = 1;
                 else
                     wd[j] = Math.Pow(10, coeff[j] / 20.0);

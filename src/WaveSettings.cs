@@ -36,7 +36,8 @@ namespace Wave
 
         public bool enableMeasurement = false;
 
-        // Bins of the reference spectrum below this level (dB) are left alone by the EQ match.
+        // Bins where the reference or the comparison spectrum is below this level (dB) are left
+        // alone by the EQ match.
         public double EQThreshold = -96;
         // The EQ match leaves the bins below this frequency (Hz) alone.
         public int EQFreqfrom = 20;

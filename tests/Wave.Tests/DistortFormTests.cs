@@ -244,6 +244,19 @@ namespace Wave.Tests
             form.eqMatch = true;
             form.Match().Wait();
             Assert.True(form.result.nullDepth > plain + 3, $"{form.result.nullDepth} vs {plain}");
+
+            // A two-point average of broadband noise has no top band left; EQ Match must not
+            // lift it from the comparison's floor.
+            var rnd = new Random(2);
+            var noise = Enumerable.Range(0, 5 * Rate).Select(i => rnd.NextDouble() - 0.5).ToArray();
+            form = new DistortForm();
+            form.LoadFile(Write("noise.wav", noise), true);
+            form.LoadFile(Write("average.wav", noise.Select((x, i) => i == 0 ? x / 2 : (x + noise[i - 1]) / 2).ToArray()), false);
+            form.Match().Wait();
+            plain = form.result.nullDepth;
+            form.eqMatch = true;
+            form.Match().Wait();
+            Assert.True(form.result.nullDepth >= plain, $"{form.result.nullDepth} vs {plain}");
         }
 
         [Fact]
